@@ -1,5 +1,5 @@
 using System;
-using FensaroCore.Ui;
+using KydlCore.Ui;
 using UnityEngine;
 using UnityEngine.UIElements;
 

@@ -8,7 +8,7 @@ using KydlCore.Common;
 using KydlCore.Core;
 using UnityEngine;
 
-namespace GrabAndClimbIt.Features.LedgeClimb
+namespace GrabAndClimbIt.Features.LedgeClimb.Infrastructure
 {
     /// <summary>
     /// Switchable ledge-climb feature. Start() loads the clip and the climb path from
