@@ -11,7 +11,8 @@ namespace UnityEngine
     public class Object
     {
         internal bool destroyed;
-        public string name { get; set; } = "";
+        private string _name = "";
+        public virtual string name { get => _name; set => _name = value; }
 
         public static bool operator ==(Object a, Object b)
         {
@@ -96,7 +97,6 @@ namespace UnityEngine
         private void Attach(Component c)
         {
             c.gameObject = this;
-            c.name = name;
             _components.Add(c);
             if (c is MonoBehaviour mb) EngineLoop.Register(mb);
         }
@@ -158,6 +158,7 @@ namespace UnityEngine
     public class Component : Object
     {
         public GameObject gameObject { get; internal set; }
+        public override string name { get => gameObject?.name ?? ""; set { if (gameObject != null) gameObject.name = value; } }
         public Transform transform => gameObject.transform;
         public T GetComponent<T>() where T : class => gameObject.GetComponent<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) where T : class => gameObject.GetComponentInChildren<T>(includeInactive);
