@@ -16,7 +16,7 @@ namespace UnityEngine
         public override string ToString() => $"({Vector3.F(x, "F2")}, {Vector3.F(y, "F2")})";
     }
 
-    public struct Vector3 : IEquatable<Vector3>
+    public struct Vector3 : IEquatable<Vector3>, IFormattable
     {
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
@@ -70,6 +70,7 @@ namespace UnityEngine
         public override int GetHashCode() => HashCode.Combine(x, y, z);
         public override string ToString() => ToString("F2");
         public string ToString(string format) => $"({F(x, format)}, {F(y, format)}, {F(z, format)})";
+        public string ToString(string format, IFormatProvider provider) => ToString(format ?? "F2");
         internal static string F(float v, string format) => v.ToString(format, CultureInfo.InvariantCulture);
     }
 
