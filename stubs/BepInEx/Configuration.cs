@@ -114,12 +114,10 @@ namespace BepInEx.Configuration
         public ConfigDescription(string description, AcceptableValueBase acceptableValues, params object[] tags)
         {
             Description = description ?? "";
-            AcceptableValues = acceptableValues;
             Tags = tags ?? new object[0];
         }
 
         public string Description { get; }
-        public AcceptableValueBase AcceptableValues { get; }
         public object[] Tags { get; }
     }
 

@@ -11,13 +11,11 @@ namespace KydlCore.ServerSync
     {
         internal ConfigSync(string guid, string name, string version, KyNetworkLevel level)
         {
-            Guid = guid;
             Name = name;
             CurrentVersion = version;
             ModRequired = level == KyNetworkLevel.Required;
         }
 
-        public string Guid { get; }
         public string Name { get; }
         public string CurrentVersion { get; }
         public bool ModRequired { get; }

@@ -130,8 +130,7 @@ namespace UnityEngine.Animations
     {
         internal sealed class Clip
         {
-            internal double Time, Speed = 1d, Duration = double.MaxValue;
-            internal bool FootIk = true;
+            internal double Time, Speed = 1d;
         }
 
         internal Clip Data;
@@ -147,8 +146,9 @@ namespace UnityEngine.Animations
         public void SetTime(double time) { if (Data != null) Data.Time = time; }
         public double GetSpeed() => Data?.Speed ?? 0d;
         public void SetSpeed(double speed) { if (Data != null) Data.Speed = speed; }
-        public void SetDuration(double duration) { if (Data != null) Data.Duration = duration; }
-        public void SetApplyFootIK(bool on) { if (Data != null) Data.FootIk = on; }
+        /// <summary>A clip's end and foot IK change nothing here: the time runs on and no bone moves.</summary>
+        public void SetDuration(double duration) { }
+        public void SetApplyFootIK(bool on) { }
     }
 
     public struct AnimationPlayableOutput

@@ -75,7 +75,6 @@ namespace UnityEngine
         public Transform transform => (Transform)_components[0];
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool activeSelf => _active;
         public bool activeInHierarchy => _active && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) => _active = value;
 

@@ -72,9 +72,8 @@ namespace UnityEngine
         }
 
         public int antiAliasing { get; set; } = 1;
-        public bool IsCreated { get; private set; }
-        public bool Create() => IsCreated = true;
-        public void Release() => IsCreated = false;
+        public bool Create() => true;
+        public void Release() { }
     }
 
     public static class RenderSettings

@@ -70,10 +70,9 @@ namespace UnityEngine.UIElements
         public PickingMode pickingMode { get; set; }
         public Rect contentRect { get; private set; }
         public IReadOnlyList<VisualElement> Children() => _children;
-        public int repaints { get; private set; }
 
         public void Add(VisualElement child) => _children.Add(child);
-        public void MarkDirtyRepaint() => repaints++;
+        public void MarkDirtyRepaint() { }
 
         public void RegisterCallback<T>(EventCallback<T> callback) where T : EventBase
         {
