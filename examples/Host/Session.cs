@@ -179,7 +179,14 @@ namespace Host
                 else if (ps[i].HasDefaultValue) args[i] = ps[i].DefaultValue;
                 else return $"{w[0]}: missing argument '{ps[i].Name}'";
             }
-            return hook.Invoke(null, args)?.ToString() ?? "<null>";
+            try
+            {
+                return hook.Invoke(null, args)?.ToString() ?? "<null>";
+            }
+            catch (TargetInvocationException e)
+            {
+                return $"{w[0]} failed: {e.InnerException?.GetType().Name}: {e.InnerException?.Message}";
+            }
         }
 
         /// <summary>Destroys the plugins (their OnDestroy runs) and the world.</summary>
