@@ -85,6 +85,16 @@ namespace GrabAndClimbIt.Tests
         }
 
         [Theory]
+        // The travel from the gripping pose: span 2 - 1 + 0.1 = 1.1 up, 0.8 - 0.5 = 0.3 across.
+        [InlineData(0.5f, 3f, 1.070f)]
+        [InlineData(0.5f, 0.8f, 0.8f)]
+        [InlineData(0.5f, 0.2f, 0.5f)]
+        public void ReachSeconds_PacesTheTravelToTheGrip_WithinGripStartAndTheMaximum(float secondsPerMetre, float max, float expected)
+        {
+            Assert.Equal(expected, Path().ReachSeconds(2f, 0.8f, secondsPerMetre, max), 3);
+        }
+
+        [Theory]
         [InlineData(1.2f, 1.2f)]
         [InlineData(0f, 2f)]
         [InlineData(3f, 2f)]

@@ -45,6 +45,37 @@ namespace GrabAndClimbIt.Tests
             Assert.DoesNotContain("EnableAll", file);
         }
 
+        [Theory]
+        [InlineData("[General]\nEnableAll = false\n", false)]
+        [InlineData("[General]\nEnable mod = maybe\nEnableAll = false\n", false)]
+        [InlineData("[General]\nEnable mod = true\nEnableAll = false\n", true)]
+        [InlineData("[General]\nEnable Mod = true\nEnable mod = false\n", true)]
+        [InlineData("[General]\nEnable mod = maybe\n", true)]
+        public void TheOldKeys_AreReadInOrder_TheFirstBoolWins_AndASavedNewValueWinsOverThem(string config, bool on)
+        {
+            using var s = Lab.Start(config);
+            Assert.Equal(on, ModSettings.EnableMod.Value);
+        }
+
+        [Fact]
+        public void WithoutTheBundle_TheFeatureFailsToStart_AndJumpsStayVanilla()
+        {
+            string bundle = Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), "grabandclimbit");
+            Directory.Move(bundle, bundle + ".away");
+            try
+            {
+                using var s = Lab.Start();
+                Assert.Contains(s.Log, l => l.Contains("ledge climb feature: stopped -> failed (no mod bundle loaded)"));
+                Assert.Contains("Startup_LedgeClimbAssetsLoaded: FAIL", s.Do("GrabAndClimbIt.selftest"));
+                s.Do("box 0 1.2 1.0 4 2.4 1", "walk", "jump", "tick 1");
+                Assert.Null(ClimbController.Active);
+            }
+            finally
+            {
+                Directory.Move(bundle + ".away", bundle);
+            }
+        }
+
         [Fact]
         public void EnableModOff_GivesVanillaJumps_AndOnAgainClimbs()
         {
