@@ -19,12 +19,11 @@ namespace BepInEx.Configuration
         public ConfigFile(string configPath, bool saveOnInit)
         {
             ConfigFilePath = configPath;
-            if (File.Exists(configPath)) Reload();
+            if (File.Exists(configPath)) Load();
             else if (saveOnInit) Save();
         }
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
 
         /// <summary>Saved values that no entry binds (raw text).</summary>
         internal Dictionary<ConfigDefinition, string> OrphanedEntries { get; } = new Dictionary<ConfigDefinition, string>();
@@ -35,7 +34,6 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
             var definition = new ConfigDefinition(section, key);
-            if (_entries.FirstOrDefault(e => e.Definition.Equals(definition)) is ConfigEntry<T> bound) return bound;
             var entry = new ConfigEntry<T>(this, definition, defaultValue, configDescription);
             if (OrphanedEntries.TryGetValue(definition, out string saved))
             {
@@ -43,24 +41,19 @@ namespace BepInEx.Configuration
                 OrphanedEntries.Remove(definition);
             }
             _entries.Add(entry);
-            if (SaveOnConfigSet) Save();
+            Save();
             return entry;
         }
 
-        public void Reload()
+        /// <summary>Every saved value is an orphan until an entry binds it.</summary>
+        private void Load()
         {
             var parser = new IniDataParser();
             parser.Configuration.CommentString = "#";
             IniData data = parser.Parse(File.ReadAllText(ConfigFilePath));
-            OrphanedEntries.Clear();
             foreach (SectionData section in data.Sections)
                 foreach (KeyData key in section.Keys)
-                {
-                    var definition = new ConfigDefinition(section.SectionName, key.KeyName);
-                    ConfigEntryBase entry = _entries.FirstOrDefault(e => e.Definition.Equals(definition));
-                    if (entry != null) entry.SetSerializedValue(key.Value);
-                    else OrphanedEntries[definition] = key.Value;
-                }
+                    OrphanedEntries[new ConfigDefinition(section.SectionName, key.KeyName)] = key.Value;
         }
 
         /// <summary>Writes the bound entries in the order they were bound, then the orphans.</summary>
@@ -104,7 +97,6 @@ namespace BepInEx.Configuration
         public bool Equals(ConfigDefinition other) => other != null && Section == other.Section && Key == other.Key;
         public override bool Equals(object obj) => Equals(obj as ConfigDefinition);
         public override int GetHashCode() => HashCode.Combine(Section, Key);
-        public override string ToString() => Section + "." + Key;
     }
 
     public abstract class AcceptableValueBase { }
@@ -184,7 +176,7 @@ namespace BepInEx.Configuration
             {
                 if (Equals(_value, value)) return;
                 _value = value;
-                if (ConfigFile.SaveOnConfigSet) ConfigFile.Save();
+                ConfigFile.Save();
                 SettingChanged?.Invoke(this, EventArgs.Empty);
             }
         }

@@ -82,13 +82,9 @@ namespace KydlCore.Common
 
     public static class ConfigTools
     {
-        /// <summary>The file's saved values (raw text) before anything more is bound.</summary>
-        public static Dictionary<ConfigDefinition, string> Capture(ConfigFile config)
-        {
-            var saved = new Dictionary<ConfigDefinition, string>(config.OrphanedEntries);
-            foreach (KeyValuePair<ConfigDefinition, ConfigEntryBase> e in config) saved[e.Key] = e.Value.GetSerializedValue();
-            return saved;
-        }
+        /// <summary>The file's saved values (raw text), taken before anything binds them.</summary>
+        public static Dictionary<ConfigDefinition, string> Capture(ConfigFile config) =>
+            new Dictionary<ConfigDefinition, string>(config.OrphanedEntries);
 
         /// <summary>A bound number whose saved text had a decimal comma takes that number, read with a point.</summary>
         public static int ApplyCommaFix(ConfigFile config, Dictionary<ConfigDefinition, string> captured)

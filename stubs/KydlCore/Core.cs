@@ -93,13 +93,7 @@ namespace KydlCore.Core
 
         private bool Switch(IFeature f, bool on)
         {
-            bool ok;
-            try { ok = on ? f.Start() : f.Stop(); }
-            catch (Exception e)
-            {
-                _trace?.Invoke($"FeatureRegistry: '{f.Id}' threw {e.GetType().Name}: {e.Message}");
-                ok = false;
-            }
+            bool ok = on ? f.Start() : f.Stop();
             if (on && ok) _running.Add(f.Id);
             if (!on) _running.Remove(f.Id);
             return ok;

@@ -21,7 +21,6 @@ namespace UnityEngine
         }
 
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => o != null;
         public override bool Equals(object other) => other is Object o ? this == o : other == null && destroyed;
         public override int GetHashCode() => base.GetHashCode();
         public override string ToString() => $"{name} ({GetType().Name})";
@@ -60,8 +59,6 @@ namespace UnityEngine
         internal static readonly List<GameObject> All = new List<GameObject>();
         private readonly List<Component> _components = new List<Component>();
         private bool _active = true;
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name)
         {
@@ -218,7 +215,7 @@ namespace UnityEngine
         public int order { get; }
     }
 
-    public sealed class Transform : Component, IEnumerable
+    public sealed class Transform : Component
     {
         private readonly List<Transform> _children = new List<Transform>();
         public Transform parent { get; private set; }
@@ -226,7 +223,6 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
         internal IReadOnlyList<Transform> Children => _children;
-        public IEnumerator GetEnumerator() => _children.ToList().GetEnumerator();
 
         public Vector3 position
         {
@@ -243,7 +239,7 @@ namespace UnityEngine
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
 
-        public Vector3 TransformPoint(Vector3 p)
+        internal Vector3 TransformPoint(Vector3 p)
         {
             Vector3 inParent = localPosition + localRotation * Vector3.Scale(localScale, p);
             return parent != null ? parent.TransformPoint(inParent) : inParent;
@@ -255,8 +251,6 @@ namespace UnityEngine
             Vector3 v = Quaternion.Inverse(localRotation) * (inParent - localPosition);
             return new Vector3(v.x / localScale.x, v.y / localScale.y, v.z / localScale.z);
         }
-
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {

@@ -65,7 +65,6 @@ namespace UnityEngine
         public Vector3 point { get; internal set; }
         public Vector3 normal { get; internal set; }
         public float distance { get; internal set; }
-        public Collider collider { get; internal set; }
     }
 
     public static class Physics
@@ -131,7 +130,7 @@ namespace UnityEngine
             Vector3 wa = t.TransformPoint(c + a) - t.TransformPoint(c), wb = t.TransformPoint(c + b) - t.TransformPoint(c);
             Vector3 normal = Vector3.Cross(wa, wb).normalized;
             if (Vector3.Dot(normal, t.TransformPoint(c + n) - t.TransformPoint(c)) < 0f) normal = -normal;
-            hit = new RaycastHit { point = origin + dir * tMin, normal = normal, distance = tMin, collider = box };
+            hit = new RaycastHit { point = origin + dir * tMin, normal = normal, distance = tMin };
             return true;
         }
 

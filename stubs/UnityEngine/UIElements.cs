@@ -101,7 +101,6 @@ namespace UnityEngine.UIElements
 
     public class Label : TextElement
     {
-        public Label() { }
         public Label(string text) { this.text = text; }
     }
 
@@ -128,8 +127,8 @@ namespace UnityEngine.UIElements
 
     public abstract class EventBase
     {
-        public bool isPropagationStopped { get; private set; }
-        public void StopPropagation() => isPropagationStopped = true;
+        /// <summary>An event goes only to its element's own callbacks here, so there is nothing further to stop.</summary>
+        public void StopPropagation() { }
     }
 
     public abstract class PointerEventBase : EventBase
