@@ -308,8 +308,9 @@ namespace GrabAndClimbIt.Ui
 
         private static Bounds WorldBounds(GameObject go)
         {
-            Renderer[] rs = go.GetComponentsInChildren<Renderer>(true);
-            // A model with no renderers gets a zero-size box at its own position.
+            // Renderers on inactive children are left out: their bounds are empty at the world origin.
+            Renderer[] rs = go.GetComponentsInChildren<Renderer>(false);
+            // A model with no active renderers gets a zero-size box at its own position.
             if (rs.Length == 0) return new Bounds(go.transform.position, Vector3.zero);
             Bounds b = rs[0].bounds;
             for (int i = 1; i < rs.Length; i++) b.Encapsulate(rs[i].bounds);

@@ -50,7 +50,8 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; }
         public bool receiveShadows { get; set; } = true;
-        public Bounds bounds => transform.WorldBounds(Vector3.zero, Vector3.one);
+        /// <summary>As in the engine, a renderer on an inactive object has empty bounds at the origin.</summary>
+        public Bounds bounds => gameObject.activeInHierarchy ? transform.WorldBounds(Vector3.zero, Vector3.one) : default;
     }
 
     public sealed class MeshRenderer : Renderer { }

@@ -66,6 +66,10 @@ namespace GrabAndClimbIt.Tests
             mesh.transform.localScale = new Vector3(1f, 3f, 0.5f);
             mesh.AddComponent<MeshRenderer>();
             mesh.AddComponent<BoxCollider>();
+            var hidden = new GameObject("hidden");
+            hidden.transform.SetParent(model.transform, false);
+            hidden.AddComponent<MeshRenderer>();
+            hidden.SetActive(false);
             return model;
         }
 
@@ -80,6 +84,7 @@ namespace GrabAndClimbIt.Tests
             GameObject rig = GameObject.Find("Kydl_ViewerRig");
             Camera cam = rig.GetComponentInChildren<Camera>();
             Assert.Equal(3f, GameObject.Find("boat").GetComponentInChildren<Renderer>().bounds.size.x, 3);
+            Assert.Contains(log, l => l.StartsWith("ModelViewerRig: showing 'boat': 2 renderer(s), size (1, 3, 0.5) m"));
             var image = (Image)frame.Children()[0];
             Button[] buttons = frame.Children()[3].Children().Cast<Button>().ToArray();
 
