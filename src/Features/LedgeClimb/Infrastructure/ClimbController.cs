@@ -367,9 +367,10 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Infrastructure
         /// </summary>
         internal bool Finish(bool completed, string why)
         {
-            // A controller that is not the active climber changes nothing. It reports true only
-            // when no climb at all is running.
-            if (Active != _player)
+            // A controller that is not the active climber changes nothing, nor does one with no
+            // climb running (never begun, so Active and _player are both null). It reports true
+            // only when no climb at all is running.
+            if (Active == null || Active != _player)
             {
                 bool gone = Active == null;
                 if (RuleLog.IsOn())
