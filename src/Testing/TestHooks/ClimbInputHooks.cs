@@ -34,6 +34,8 @@ namespace GrabAndClimbIt.Testing.TestHooks
 
         private static bool s_tracking;
 
+        private static int s_trackedFrame;
+
         /// <summary>
         /// Presses Jump after the given seconds and, if again is above zero, a second time that many seconds later.
         /// Each press is held for at least four frames and for 80 ms.
@@ -158,10 +160,11 @@ namespace GrabAndClimbIt.Testing.TestHooks
             {
                 return "no player";
             }
-            // Calling this again restarts from the current height. The running coroutine is
-            // reused, not started a second time.
+            // Calling this again restarts from the current height. A coroutine that stepped in the
+            // last frame is reused, not started a second time; one that stopped with its player
+            // (gone, destroyed, deactivated or respawned) is started again.
             s_startY = s_maxY = p.transform.position.y;
-            bool wasTracking = s_tracking;
+            bool wasTracking = s_tracking && s_trackedFrame >= Time.frameCount - 1;
             s_tracking = true;
             if (!wasTracking)
             {
@@ -178,6 +181,7 @@ namespace GrabAndClimbIt.Testing.TestHooks
             while (s_tracking && Player.m_localPlayer != null)
             {
                 s_maxY = Math.Max(s_maxY, Player.m_localPlayer.transform.position.y);
+                s_trackedFrame = Time.frameCount;
                 yield return null;
             }
         }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using GrabAndClimbIt.Core;
 using KydlCore.Common;
@@ -23,8 +24,10 @@ namespace GrabAndClimbIt.Testing.TestHooks {
       // A miss leaves the ray column empty. gen is 0 when there is no world generator.
       bool hit = HillHooks.Ground(x, z, out float ray);
       float gen = WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(x, z) : 0f;
-      _csv.Append(x.ToString("0")).Append(',').Append(z.ToString("0")).Append(',')
-        .Append(hit ? ray.ToString("0.00") : "").Append(',').Append(gen.ToString("0.00")).Append('\n');
+      // Invariant culture keeps '.' as the decimal point, so a comma locale does not split the columns.
+      CultureInfo inv = CultureInfo.InvariantCulture;
+      _csv.Append(x.ToString("0", inv)).Append(',').Append(z.ToString("0", inv)).Append(',')
+        .Append(hit ? ray.ToString("0.00", inv) : "").Append(',').Append(gen.ToString("0.00", inv)).Append('\n');
       _points++;
       _hits += hit ? 1 : 0;
       // The height range uses the ray height where it hit and the generator height otherwise.
