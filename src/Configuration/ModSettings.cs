@@ -26,7 +26,7 @@ namespace GrabAndClimbIt.Configuration
       var on = On && (ownEnable == null || ownEnable.Value);
       // The check uses the same key and interval as the write after it, so the text is only built
       // once the check passes.
-      if (ModLog.IsDue("ModSettings.FeatureOn", 5)) ModLog.Every("ModSettings.FeatureOn", 5, $"ModSettings.FeatureOn: returns {on} - enableMod={On}, own={(ownEnable == null ? "<none>" : ownEnable.Value.ToString())}");
+      if (ModLog.IsDue("ModSettings.FeatureOn", RuleLog.DetailSeconds)) ModLog.Every("ModSettings.FeatureOn", RuleLog.DetailSeconds, $"ModSettings.FeatureOn: returns {on} - enableMod={On}, own={(ownEnable == null ? "<none>" : ownEnable.Value.ToString())}");
       return on;
     }
 

@@ -52,9 +52,9 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Infrastructure
         public bool IsEnabled()
         {
             bool on = ModSettings.FeatureOn(null);
-            if (ModLog.IsDue("LedgeClimbFeature.IsEnabled", 5))
+            if (ModLog.IsDue("LedgeClimbFeature.IsEnabled", RuleLog.DetailSeconds))
             {
-                ModLog.Every("LedgeClimbFeature.IsEnabled", 5, $"LedgeClimbFeature.IsEnabled: returns {on} - running={Running}");
+                ModLog.Every("LedgeClimbFeature.IsEnabled", RuleLog.DetailSeconds, $"LedgeClimbFeature.IsEnabled: returns {on} - running={Running}");
             }
 
             return on;
@@ -115,7 +115,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Infrastructure
             {
                 if (RuleLog.IsOn())
                 {
-                    ModLog.Every("LedgeClimbFeature.TryStartClimb:57", 2,
+                    ModLog.Every("LedgeClimbFeature.TryStartClimb:57", RuleLog.StatusSeconds,
                         $"LedgeClimbFeature.TryStartClimb: returns false (line 57) - inputs (player={player})");
                 }
 
@@ -133,7 +133,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Infrastructure
             {
                 if (RuleLog.IsOn())
                 {
-                    ModLog.Every("LedgeClimbFeature.TryStartClimb:rejected", 2, "LedgeClimbFeature.TryStartClimb: returns false - " + decision.Reason);
+                    ModLog.Every("LedgeClimbFeature.TryStartClimb:rejected", RuleLog.StatusSeconds, "LedgeClimbFeature.TryStartClimb: returns false - " + decision.Reason);
                 }
 
                 return false;
@@ -151,7 +151,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Infrastructure
             bool climbed = climb.Begin(player, _path, _clip, ledge, ModSettings.StandBeyondEdge.Value, ModSettings.BlendSeconds.Value, timing);
             if (RuleLog.IsOn())
             {
-                ModLog.Every("LedgeClimbFeature.TryStartClimb:71", 2, $"LedgeClimbFeature.TryStartClimb: returns {climbed} (line 71)");
+                ModLog.Every("LedgeClimbFeature.TryStartClimb:71", RuleLog.StatusSeconds, $"LedgeClimbFeature.TryStartClimb: returns {climbed} (line 71)");
             }
 
             return climbed;
@@ -199,7 +199,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Infrastructure
         {
             if (RuleLog.IsOn())
             {
-                ModLog.Every("LedgeClimbFeature.ReadClimber", 2, $"LedgeClimbFeature.ReadClimber(player={player}, move={move}, facing={facing})");
+                ModLog.Every("LedgeClimbFeature.ReadClimber", RuleLog.StatusSeconds, $"LedgeClimbFeature.ReadClimber(player={player}, move={move}, facing={facing})");
             }
 
             // Any one of these states blocks the climb. IndexOf finds whether any is true.
@@ -216,7 +216,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Infrastructure
                 player.IsOnGround(), player.IsEncumbered(), interrupted, alignment, LedgeProbe.HeightAboveGround(player.transform.position));
             if (RuleLog.IsOn())
             {
-                ModLog.Every("LedgeClimbFeature.ReadClimber:80", 2, $"LedgeClimbFeature.ReadClimber: returns {state} (line 80)");
+                ModLog.Every("LedgeClimbFeature.ReadClimber:80", RuleLog.StatusSeconds, $"LedgeClimbFeature.ReadClimber: returns {state} (line 80)");
             }
 
             return state;

@@ -1,4 +1,4 @@
-using GrabAndClimbIt.Features.LedgeClimb.Infrastructure; using HarmonyLib; using KydlCore.Common;
+using GrabAndClimbIt.Core; using GrabAndClimbIt.Features.LedgeClimb.Infrastructure; using HarmonyLib; using KydlCore.Common;
 
 namespace GrabAndClimbIt.Integrations.Harmony {
   /// <summary>
@@ -11,8 +11,8 @@ namespace GrabAndClimbIt.Integrations.Harmony {
       // character moves as usual.
       bool result = __instance != ClimbController.Active;
       // The IsDue check avoids building the message on every skipped frame.
-      if (!result && ModLog.IsDue("SkipMotionWhileClimbingPatch.Prefix", 2))
-        ModLog.Every("SkipMotionWhileClimbingPatch.Prefix", 2, $"SkipMotionWhileClimbingPatch.Prefix: returns {result} - the game's motion " +
+      if (!result && ModLog.IsDue("SkipMotionWhileClimbingPatch.Prefix", RuleLog.StatusSeconds))
+        ModLog.Every("SkipMotionWhileClimbingPatch.Prefix", RuleLog.StatusSeconds, $"SkipMotionWhileClimbingPatch.Prefix: returns {result} - the game's motion " +
           $"of {__instance.name} is skipped while it climbs");
       return result;
     }

@@ -2,6 +2,7 @@ namespace GrabAndClimbIt.Testing.TestHooks
 {
     using System;
     using System.Collections.Generic;
+    using GrabAndClimbIt.Core;
 
     // A square grid of ground heights, the half on each side plus the central cell.
     // Every cell has a height, or nothing where no terrain was hit.
@@ -92,7 +93,7 @@ namespace GrabAndClimbIt.Testing.TestHooks
 
             if (GrabAndClimbIt.Core.RuleLog.IsOn())
             {
-                KydlCore.Common.ModLog.Every("HillGrid.Sample", 5.0, $"HillGrid.Sample: returns {(value.HasValue ? value.Value.ToString("0.00") : "<no hit>")} at ({i}, {j})");
+                KydlCore.Common.ModLog.Every("HillGrid.Sample", RuleLog.DetailSeconds, $"HillGrid.Sample: returns {(value.HasValue ? value.Value.ToString("0.00") : "<no hit>")} at ({i}, {j})");
             }
 
             return value;
@@ -207,7 +208,7 @@ namespace GrabAndClimbIt.Testing.TestHooks
 
                 if (GrabAndClimbIt.Core.RuleLog.IsOn())
                 {
-                    KydlCore.Common.ModLog.Every("HillGrid.Flood.Take", 5.0, $"HillGrid.Flood.Take: cell ({i}, {j}) at {height:0.00}m, {this.Cells} cells so far");
+                    KydlCore.Common.ModLog.Every("HillGrid.Flood.Take", RuleLog.DetailSeconds, $"HillGrid.Flood.Take: cell ({i}, {j}) at {height:0.00}m, {this.Cells} cells so far");
                 }
             }
 
@@ -235,7 +236,7 @@ namespace GrabAndClimbIt.Testing.TestHooks
 
                 if (GrabAndClimbIt.Core.RuleLog.IsOn())
                 {
-                    KydlCore.Common.ModLog.Every("HillGrid.Flood.Visit", 5.0, $"HillGrid.Flood.Visit: ({na}, {nb}) at {height.Value:0.00}m, queue {this._queue.Count}");
+                    KydlCore.Common.ModLog.Every("HillGrid.Flood.Visit", RuleLog.DetailSeconds, $"HillGrid.Flood.Visit: ({na}, {nb}) at {height.Value:0.00}m, queue {this._queue.Count}");
                 }
             }
 
@@ -244,7 +245,7 @@ namespace GrabAndClimbIt.Testing.TestHooks
                 bool inside = a >= 0 && b >= 0 && a < this._grid._size && b < this._grid._size;
                 if (GrabAndClimbIt.Core.RuleLog.IsOn())
                 {
-                    KydlCore.Common.ModLog.Every("HillGrid.Flood.Inside", 5.0, $"HillGrid.Flood.Inside: returns {inside} for ({a}, {b})");
+                    KydlCore.Common.ModLog.Every("HillGrid.Flood.Inside", RuleLog.DetailSeconds, $"HillGrid.Flood.Inside: returns {inside} for ({a}, {b})");
                 }
 
                 return inside;

@@ -1,3 +1,4 @@
+using GrabAndClimbIt.Core;
 using GrabAndClimbIt.Features.LedgeClimb.Infrastructure;
 using KydlCore.Common;
 using UnityEngine;
@@ -146,7 +147,7 @@ namespace GrabAndClimbIt.Testing.TestHooks {
       string near = (_kneeGap < Touch ? " knees touched;" : "") + (_footGap < Touch ? " feet touched;" : "") + (_handGap < Touch ? " hands touched;" : "");
       string s = $"frames {_frames}, knee gap min {_kneeGap:0.00} m at t={_kneeGapT:0.00}, " +
         $"foot gap min {_footGap:0.00} m at t={_footGapT:0.00}, hand gap min {_handGap:0.00} m at t={_handGapT:0.00}, " +
-        $"knee bent backward max {_kneeBack:0} deg at t={_kneeBackT:0.00}, stretch max {_stretch * 100:0.0} cm ({_stretchBone}) at t={_stretchT:0.00}";
+        $"knee bent backward max {_kneeBack:0} deg at t={_kneeBackT:0.00}, stretch max {_stretch * RuleLog.CentimetresPerMetre:0.0} cm ({_stretchBone}) at t={_stretchT:0.00}";
       if (near.Length > 0) s += ", note:" + near;
       if (_blendFrames > 0) s += $", blend (fade frames, not judged): {_blendFrames} frames, knee gap min {_blendKneeGap:0.00} m, foot gap min {_blendFootGap:0.00} m";
       return s;

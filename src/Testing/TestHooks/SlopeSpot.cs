@@ -41,7 +41,7 @@ namespace GrabAndClimbIt.Testing.TestHooks {
         Dir = drop >= 0f ? -outward : outward;
       }
       if (RuleLog.IsOn())
-        ModLog.Every("SlopeSpot.Try", 5, $"SlopeSpot.Try: {at:F1} slope {deg:0} deg, best {Angle:0} deg at {At:F1}");
+        ModLog.Every("SlopeSpot.Try", RuleLog.DetailSeconds, $"SlopeSpot.Try: {at:F1} slope {deg:0} deg, best {Angle:0} deg at {At:F1}");
     }
   }
 }

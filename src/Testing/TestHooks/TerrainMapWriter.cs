@@ -39,7 +39,7 @@ namespace GrabAndClimbIt.Testing.TestHooks {
         _top = new Vector3(x, h, z);
       }
       if (RuleLog.IsOn())
-        ModLog.Every("TerrainMapWriter.Add", 5, $"TerrainMapWriter.Add: ({x:0}, {z:0}) ray {(hit ? ray.ToString("0.00") : "<none>")}, gen {gen:0.00}, " +
+        ModLog.Every("TerrainMapWriter.Add", RuleLog.DetailSeconds, $"TerrainMapWriter.Add: ({x:0}, {z:0}) ray {(hit ? ray.ToString("0.00") : "<none>")}, gen {gen:0.00}, " +
           $"{_points} points");
     }
   }

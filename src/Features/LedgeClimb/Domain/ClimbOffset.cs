@@ -15,7 +15,7 @@ internal readonly struct ClimbOffset : System.IEquatable<ClimbOffset>
         // Neither value is checked; negative or non-finite offsets are stored as given.
         if (RuleLog.IsOn())
         {
-            RuleLog.Every("ClimbOffset.ClimbOffset", 2.0, $"ClimbOffset.ClimbOffset(up={up}, forward={forward})");
+            RuleLog.Every("ClimbOffset.ClimbOffset", RuleLog.StatusSeconds, $"ClimbOffset.ClimbOffset(up={up}, forward={forward})");
         }
 
         Up = up;
@@ -37,9 +37,9 @@ internal readonly struct ClimbOffset : System.IEquatable<ClimbOffset>
     {
         // Three decimals, so 0.0004 and 0 print alike while comparing unequal.
         string result = $"up={Up:0.000}m, forward={Forward:0.000}m";
-        if (RuleLog.Due("ClimbOffset.ToString", 5.0))
+        if (RuleLog.Due("ClimbOffset.ToString", RuleLog.DetailSeconds))
         {
-            RuleLog.Every("ClimbOffset.ToString", 5.0, $"ClimbOffset.ToString: returns {result}");
+            RuleLog.Every("ClimbOffset.ToString", RuleLog.DetailSeconds, $"ClimbOffset.ToString: returns {result}");
         }
 
         return result;
@@ -55,7 +55,7 @@ internal readonly struct ClimbOffset : System.IEquatable<ClimbOffset>
         bool result = (Up, Forward).Equals((other.Up, other.Forward));
         if (RuleLog.IsOn())
         {
-            RuleLog.Every("ClimbOffset.Equals", 5.0, $"ClimbOffset.Equals: returns {result}");
+            RuleLog.Every("ClimbOffset.Equals", RuleLog.DetailSeconds, $"ClimbOffset.Equals: returns {result}");
         }
 
         return result;
@@ -71,7 +71,7 @@ internal readonly struct ClimbOffset : System.IEquatable<ClimbOffset>
         bool result = obj is ClimbOffset other && Equals(other);
         if (RuleLog.IsOn())
         {
-            RuleLog.Every("ClimbOffset.Equals(object)", 5.0, $"ClimbOffset.Equals(object): returns {result}");
+            RuleLog.Every("ClimbOffset.Equals(object)", RuleLog.DetailSeconds, $"ClimbOffset.Equals(object): returns {result}");
         }
 
         return result;
@@ -87,7 +87,7 @@ internal readonly struct ClimbOffset : System.IEquatable<ClimbOffset>
         int result = (Up, Forward).GetHashCode();
         if (RuleLog.IsOn())
         {
-            RuleLog.Every("ClimbOffset.GetHashCode", 5.0, $"ClimbOffset.GetHashCode: returns {result}");
+            RuleLog.Every("ClimbOffset.GetHashCode", RuleLog.DetailSeconds, $"ClimbOffset.GetHashCode: returns {result}");
         }
 
         return result;
@@ -102,7 +102,7 @@ internal readonly struct ClimbOffset : System.IEquatable<ClimbOffset>
         bool result = left.Equals(right);
         if (RuleLog.IsOn())
         {
-            RuleLog.Every("ClimbOffset.operator==", 5.0, $"ClimbOffset.operator==: returns {result}");
+            RuleLog.Every("ClimbOffset.operator==", RuleLog.DetailSeconds, $"ClimbOffset.operator==: returns {result}");
         }
 
         return result;
@@ -114,7 +114,7 @@ internal readonly struct ClimbOffset : System.IEquatable<ClimbOffset>
         bool result = !left.Equals(right);
         if (RuleLog.IsOn())
         {
-            RuleLog.Every("ClimbOffset.operator!=", 5.0, $"ClimbOffset.operator!=: returns {result}");
+            RuleLog.Every("ClimbOffset.operator!=", RuleLog.DetailSeconds, $"ClimbOffset.operator!=: returns {result}");
         }
 
         return result;

@@ -195,7 +195,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Domain
 
             if (RuleLog.IsOn())
             {
-                RuleLog.Every("ClimbPath.OffsetAt", 2d,
+                RuleLog.Every("ClimbPath.OffsetAt", RuleLog.StatusSeconds,
                     $"ClimbPath.OffsetAt: returns {offset} - t={t:0.000}s, clip=({up:0.000}, {forward:0.000})m, " +
                     $"shift=({liftFinal:0.000}, {shiftFinal:0.000})m, weight={clipWeight:0.00}");
             }
@@ -289,7 +289,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Domain
             int moved = pos > 0 && pos < json.Length && json[pos] == ',' ? pos + 1 : pos;
             if (RuleLog.IsOn())
             {
-                RuleLog.Every("ClimbPath.SkipComma", 5d, $"ClimbPath.SkipComma: returns {moved}");
+                RuleLog.Every("ClimbPath.SkipComma", RuleLog.DetailSeconds, $"ClimbPath.SkipComma: returns {moved}");
             }
 
             return moved;
@@ -321,7 +321,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Domain
             float[] row = error == null ? all : null;
             if (RuleLog.IsOn())
             {
-                RuleLog.Every("ClimbPath.ReadRow", 2d,
+                RuleLog.Every("ClimbPath.ReadRow", RuleLog.StatusSeconds,
                     $"ClimbPath.ReadRow: returns {(row == null ? "<none>" : row.Length + " values")} - " +
                     $"index={index}, error={error ?? "<none>"}");
             }
@@ -438,7 +438,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Domain
             forward = Lerp(_forward[k - 1], _forward[k], blend);
             if (RuleLog.IsOn())
             {
-                RuleLog.Every("ClimbPath.Sample", 2d,
+                RuleLog.Every("ClimbPath.Sample", RuleLog.StatusSeconds,
                     $"ClimbPath.Sample: t={t:0.000}s -> segment {k}, up={up:0.000}m, forward={forward:0.000}m");
             }
         }
@@ -457,7 +457,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Domain
 
             if (RuleLog.IsOn())
             {
-                RuleLog.Every("ClimbPath.Clamp", 2d,
+                RuleLog.Every("ClimbPath.Clamp", RuleLog.StatusSeconds,
                     $"ClimbPath.Clamp: returns {clamped:0.###} - value={value:0.###}, range={min:0.###}..{max:0.###}");
             }
 
@@ -467,9 +467,9 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Domain
         private static float Lerp(float a, float b, float k)
         {
             float value = a + ((b - a) * k);
-            if (RuleLog.Due("ClimbPath.Lerp", 5d))
+            if (RuleLog.Due("ClimbPath.Lerp", RuleLog.DetailSeconds))
             {
-                RuleLog.Every("ClimbPath.Lerp", 5d,
+                RuleLog.Every("ClimbPath.Lerp", RuleLog.DetailSeconds,
                     $"ClimbPath.Lerp: returns {value:0.###} - a={a:0.###}, b={b:0.###}, k={k:0.###}");
             }
 
@@ -485,7 +485,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Domain
 
             if (RuleLog.IsOn())
             {
-                RuleLog.Every("ClimbPath.Smooth", 2d,
+                RuleLog.Every("ClimbPath.Smooth", RuleLog.StatusSeconds,
                     $"ClimbPath.Smooth: returns {eased:0.###} - k={k:0.###}");
             }
 

@@ -23,7 +23,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Domain
         {
             if (RuleLog.IsOn())
             {
-                RuleLog.Every("ClimbPathFacts.ClimbPathFacts", 2d,
+                RuleLog.Every("ClimbPathFacts.ClimbPathFacts", RuleLog.StatusSeconds,
                     $"ClimbPathFacts.ClimbPathFacts(footLiftStart={footLiftStart}, footLiftEnd={footLiftEnd}, " +
                     $"ledgeHeight={ledgeHeight}, wallDistance={wallDistance}, gripStart={gripStart}, gripEnd={gripEnd})");
             }
@@ -89,9 +89,9 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Domain
             string text = $"footLift={FootLiftStart:0.000}/{FootLiftEnd:0.000}m, ledge={LedgeHeight:0.000}m, " +
                           $"wall={WallDistance:0.000}m, grip={GripStart:0.000}..{GripEnd:0.000}s";
 
-            if (RuleLog.Due("ClimbPathFacts.ToString", 5d))
+            if (RuleLog.Due("ClimbPathFacts.ToString", RuleLog.DetailSeconds))
             {
-                RuleLog.Every("ClimbPathFacts.ToString", 5d,
+                RuleLog.Every("ClimbPathFacts.ToString", RuleLog.DetailSeconds,
                     $"ClimbPathFacts.ToString: returns {text}");
             }
 
@@ -102,7 +102,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Domain
         {
             if (RuleLog.IsOn())
             {
-                RuleLog.Every("ClimbPathFacts.Number", 2d,
+                RuleLog.Every("ClimbPathFacts.Number", RuleLog.StatusSeconds,
                     $"ClimbPathFacts.Number(json={(json == null ? "<none>" : json.Length + " chars")}, key={key}, missing={missing})");
             }
 
@@ -145,7 +145,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Domain
 
             if (RuleLog.IsOn())
             {
-                RuleLog.Every("ClimbPathFacts.ValueText", 2d,
+                RuleLog.Every("ClimbPathFacts.ValueText", RuleLog.StatusSeconds,
                     $"ClimbPathFacts.ValueText: returns {text ?? "<null: key missing>"} - key={key}");
             }
 
@@ -162,7 +162,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Domain
 
             if (RuleLog.IsOn())
             {
-                RuleLog.Every("ClimbPathFacts.Equals", 5d,
+                RuleLog.Every("ClimbPathFacts.Equals", RuleLog.DetailSeconds,
                     $"ClimbPathFacts.Equals: returns {equals}");
             }
 
@@ -174,7 +174,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Domain
             bool equals = obj is ClimbPathFacts other && Equals(other);
             if (RuleLog.IsOn())
             {
-                RuleLog.Every("ClimbPathFacts.Equals(object)", 5d,
+                RuleLog.Every("ClimbPathFacts.Equals(object)", RuleLog.DetailSeconds,
                     $"ClimbPathFacts.Equals(object): returns {equals}");
             }
 
@@ -187,7 +187,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Domain
             int hash = (FootLiftStart, FootLiftEnd, LedgeHeight, WallDistance, GripStart, GripEnd).GetHashCode();
             if (RuleLog.IsOn())
             {
-                RuleLog.Every("ClimbPathFacts.GetHashCode", 5d,
+                RuleLog.Every("ClimbPathFacts.GetHashCode", RuleLog.DetailSeconds,
                     $"ClimbPathFacts.GetHashCode: returns {hash}");
             }
 
@@ -199,7 +199,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Domain
             bool equals = left.Equals(right);
             if (RuleLog.IsOn())
             {
-                RuleLog.Every("ClimbPathFacts.operator==", 5d,
+                RuleLog.Every("ClimbPathFacts.operator==", RuleLog.DetailSeconds,
                     $"ClimbPathFacts.operator==: returns {equals}");
             }
 
@@ -211,7 +211,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Domain
             bool notEquals = !left.Equals(right);
             if (RuleLog.IsOn())
             {
-                RuleLog.Every("ClimbPathFacts.operator!=", 5d,
+                RuleLog.Every("ClimbPathFacts.operator!=", RuleLog.DetailSeconds,
                     $"ClimbPathFacts.operator!=: returns {notEquals}");
             }
 

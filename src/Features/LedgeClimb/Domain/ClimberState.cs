@@ -18,7 +18,7 @@ internal readonly struct ClimberState : System.IEquatable<ClimberState>
     internal ClimberState(bool onGround, bool encumbered, bool busy, float forwardInput, float heightAboveGround = default)
     {
         // heightAboveGround defaults to 0, so callers that omit it read as standing on ground.
-        if (RuleLog.IsOn()) { RuleLog.Every("ClimberState.ClimberState", 2.0, $"ClimberState.ClimberState(onGround={onGround}, encumbered={encumbered}, busy={busy}, " + $"forwardInput={forwardInput}, heightAboveGround={heightAboveGround})"); }
+        if (RuleLog.IsOn()) { RuleLog.Every("ClimberState.ClimberState", RuleLog.StatusSeconds, $"ClimberState.ClimberState(onGround={onGround}, encumbered={encumbered}, busy={busy}, " + $"forwardInput={forwardInput}, heightAboveGround={heightAboveGround})"); }
 
         OnGround = onGround;
         Encumbered = encumbered;
@@ -51,9 +51,9 @@ internal readonly struct ClimberState : System.IEquatable<ClimberState>
         // Floats are shown to two decimals, so states that print alike can still be unequal.
         string result = $"onGround={OnGround}, encumbered={Encumbered}, busy={Busy}, forward={ForwardInput:0.00}, " +
                         $"aboveGround={HeightAboveGround:0.00}m";
-        if (RuleLog.Due("ClimberState.ToString", 5.0))
+        if (RuleLog.Due("ClimberState.ToString", RuleLog.DetailSeconds))
         {
-            RuleLog.Every("ClimberState.ToString", 5.0, $"ClimberState.ToString: returns {result}");
+            RuleLog.Every("ClimberState.ToString", RuleLog.DetailSeconds, $"ClimberState.ToString: returns {result}");
         }
 
         return result;
@@ -71,7 +71,7 @@ internal readonly struct ClimberState : System.IEquatable<ClimberState>
             .Equals((other.OnGround, other.Encumbered, other.Busy, other.ForwardInput, other.HeightAboveGround));
         if (RuleLog.IsOn())
         {
-            RuleLog.Every("ClimberState.Equals", 5.0, $"ClimberState.Equals: returns {result}");
+            RuleLog.Every("ClimberState.Equals", RuleLog.DetailSeconds, $"ClimberState.Equals: returns {result}");
         }
 
         return result;
@@ -86,7 +86,7 @@ internal readonly struct ClimberState : System.IEquatable<ClimberState>
         bool result = obj is ClimberState other && Equals(other);
         if (RuleLog.IsOn())
         {
-            RuleLog.Every("ClimberState.Equals(object)", 5.0, $"ClimberState.Equals(object): returns {result}");
+            RuleLog.Every("ClimberState.Equals(object)", RuleLog.DetailSeconds, $"ClimberState.Equals(object): returns {result}");
         }
 
         return result;
@@ -102,7 +102,7 @@ internal readonly struct ClimberState : System.IEquatable<ClimberState>
         int result = (OnGround, Encumbered, Busy, ForwardInput, HeightAboveGround).GetHashCode();
         if (RuleLog.IsOn())
         {
-            RuleLog.Every("ClimberState.GetHashCode", 5.0, $"ClimberState.GetHashCode: returns {result}");
+            RuleLog.Every("ClimberState.GetHashCode", RuleLog.DetailSeconds, $"ClimberState.GetHashCode: returns {result}");
         }
 
         return result;
@@ -117,7 +117,7 @@ internal readonly struct ClimberState : System.IEquatable<ClimberState>
         bool result = left.Equals(right);
         if (RuleLog.IsOn())
         {
-            RuleLog.Every("ClimberState.operator==", 5.0, $"ClimberState.operator==: returns {result}");
+            RuleLog.Every("ClimberState.operator==", RuleLog.DetailSeconds, $"ClimberState.operator==: returns {result}");
         }
 
         return result;
@@ -129,7 +129,7 @@ internal readonly struct ClimberState : System.IEquatable<ClimberState>
         bool result = !left.Equals(right);
         if (RuleLog.IsOn())
         {
-            RuleLog.Every("ClimberState.operator!=", 5.0, $"ClimberState.operator!=: returns {result}");
+            RuleLog.Every("ClimberState.operator!=", RuleLog.DetailSeconds, $"ClimberState.operator!=: returns {result}");
         }
 
         return result;

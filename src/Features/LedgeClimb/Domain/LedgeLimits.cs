@@ -21,7 +21,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Domain
         {
             if (RuleLog.IsOn())
             {
-                RuleLog.Every("LedgeLimits.LedgeLimits", 2d,
+                RuleLog.Every("LedgeLimits.LedgeLimits", RuleLog.StatusSeconds,
                     $"LedgeLimits.LedgeLimits(minHeight={minHeight}, maxHeight={maxHeight}, reach=[{reach}], " +
                     $"maxWallDistance={maxWallDistance}, minTopNormalY={minTopNormalY}, " +
                     $"minForwardInput={minForwardInput})");
@@ -71,9 +71,9 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Domain
                           $"airReach={MinAirReach:0.00}..{MaxAirReach:0.00}m, wallDist<={MaxWallDistance:0.00}m, " +
                           $"topNormalY>={MinTopNormalY:0.00}, forward>={MinForwardInput:0.00}";
 
-            if (RuleLog.Due("LedgeLimits.ToString", 5d))
+            if (RuleLog.Due("LedgeLimits.ToString", RuleLog.DetailSeconds))
             {
-                RuleLog.Every("LedgeLimits.ToString", 5d, $"LedgeLimits.ToString: returns {text}");
+                RuleLog.Every("LedgeLimits.ToString", RuleLog.DetailSeconds, $"LedgeLimits.ToString: returns {text}");
             }
 
             return text;
@@ -90,7 +90,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Domain
 
             if (RuleLog.IsOn())
             {
-                RuleLog.Every("LedgeLimits.Equals", 5d,
+                RuleLog.Every("LedgeLimits.Equals", RuleLog.DetailSeconds,
                     $"LedgeLimits.Equals: returns {equals}");
             }
 
@@ -102,7 +102,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Domain
             bool equals = obj is LedgeLimits other && Equals(other);
             if (RuleLog.IsOn())
             {
-                RuleLog.Every("LedgeLimits.Equals(object)", 5d,
+                RuleLog.Every("LedgeLimits.Equals(object)", RuleLog.DetailSeconds,
                     $"LedgeLimits.Equals(object): returns {equals}");
             }
 
@@ -116,7 +116,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Domain
                 MinForwardInput).GetHashCode();
             if (RuleLog.IsOn())
             {
-                RuleLog.Every("LedgeLimits.GetHashCode", 5d,
+                RuleLog.Every("LedgeLimits.GetHashCode", RuleLog.DetailSeconds,
                     $"LedgeLimits.GetHashCode: returns {hash}");
             }
 
@@ -128,7 +128,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Domain
             bool equals = left.Equals(right);
             if (RuleLog.IsOn())
             {
-                RuleLog.Every("LedgeLimits.operator==", 5d,
+                RuleLog.Every("LedgeLimits.operator==", RuleLog.DetailSeconds,
                     $"LedgeLimits.operator==: returns {equals}");
             }
 
@@ -140,7 +140,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Domain
             bool notEquals = !left.Equals(right);
             if (RuleLog.IsOn())
             {
-                RuleLog.Every("LedgeLimits.operator!=", 5d,
+                RuleLog.Every("LedgeLimits.operator!=", RuleLog.DetailSeconds,
                     $"LedgeLimits.operator!=: returns {notEquals}");
             }
 

@@ -15,7 +15,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Domain
         {
             if (RuleLog.IsOn())
             {
-                RuleLog.Every("LedgeReach.LedgeReach", 2d,
+                RuleLog.Every("LedgeReach.LedgeReach", RuleLog.StatusSeconds,
                     $"LedgeReach.LedgeReach(maxGround={maxGround}, maxAir={maxAir}, minAir={minAir})");
             }
 
@@ -40,9 +40,9 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Domain
         public override string ToString()
         {
             string text = $"ground<={MaxGround:0.00}m, air={MinAir:0.00}..{MaxAir:0.00}m";
-            if (RuleLog.Due("LedgeReach.ToString", 5d))
+            if (RuleLog.Due("LedgeReach.ToString", RuleLog.DetailSeconds))
             {
-                RuleLog.Every("LedgeReach.ToString", 5d, $"LedgeReach.ToString: returns {text}");
+                RuleLog.Every("LedgeReach.ToString", RuleLog.DetailSeconds, $"LedgeReach.ToString: returns {text}");
             }
 
             return text;
@@ -54,7 +54,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Domain
             bool equals = (MaxGround, MaxAir, MinAir).Equals((other.MaxGround, other.MaxAir, other.MinAir));
             if (RuleLog.IsOn())
             {
-                RuleLog.Every("LedgeReach.Equals", 5d,
+                RuleLog.Every("LedgeReach.Equals", RuleLog.DetailSeconds,
                     $"LedgeReach.Equals: returns {equals}");
             }
 
@@ -66,7 +66,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Domain
             bool equals = obj is LedgeReach other && Equals(other);
             if (RuleLog.IsOn())
             {
-                RuleLog.Every("LedgeReach.Equals(object)", 5d,
+                RuleLog.Every("LedgeReach.Equals(object)", RuleLog.DetailSeconds,
                     $"LedgeReach.Equals(object): returns {equals}");
             }
 
@@ -79,7 +79,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Domain
             int hash = (MaxGround, MaxAir, MinAir).GetHashCode();
             if (RuleLog.IsOn())
             {
-                RuleLog.Every("LedgeReach.GetHashCode", 5d,
+                RuleLog.Every("LedgeReach.GetHashCode", RuleLog.DetailSeconds,
                     $"LedgeReach.GetHashCode: returns {hash}");
             }
 
@@ -91,7 +91,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Domain
             bool equals = left.Equals(right);
             if (RuleLog.IsOn())
             {
-                RuleLog.Every("LedgeReach.operator==", 5d,
+                RuleLog.Every("LedgeReach.operator==", RuleLog.DetailSeconds,
                     $"LedgeReach.operator==: returns {equals}");
             }
 
@@ -103,7 +103,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Domain
             bool notEquals = !left.Equals(right);
             if (RuleLog.IsOn())
             {
-                RuleLog.Every("LedgeReach.operator!=", 5d,
+                RuleLog.Every("LedgeReach.operator!=", RuleLog.DetailSeconds,
                     $"LedgeReach.operator!=: returns {notEquals}");
             }
 

@@ -31,7 +31,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Infrastructure {
     }
 
     internal static ClimbAnimation Play(Animator animator, AnimationClip clip) {
-      if (RuleLog.IsOn()) ModLog.Every("ClimbAnimation.Play", 2, $"ClimbAnimation.Play(animator={animator}, clip={clip})");
+      if (RuleLog.IsOn()) ModLog.Every("ClimbAnimation.Play", RuleLog.StatusSeconds, $"ClimbAnimation.Play(animator={animator}, clip={clip})");
       ClimbAnimation result = new ClimbAnimation {
         _graph = PlayableGraph.Create("GrabAndClimbIt.GrabClimb")
       };
@@ -47,7 +47,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Infrastructure {
       // Starts at weight 0 so the animator's own pose shows until SetWeight fades the clip in.
       result._output.SetWeight(0f);
       result._graph.Play();
-      if (RuleLog.IsOn()) ModLog.Every("ClimbAnimation.Play:44", 2, $"ClimbAnimation.Play: returns {result} (line 44)");
+      if (RuleLog.IsOn()) ModLog.Every("ClimbAnimation.Play:44", RuleLog.StatusSeconds, $"ClimbAnimation.Play: returns {result} (line 44)");
       return result;
     }
 
@@ -84,7 +84,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Infrastructure {
     }
 
     internal void SetWeight(float weight) {
-      if (RuleLog.IsOn()) ModLog.Every("ClimbAnimation.SetWeight", 2, $"ClimbAnimation.SetWeight(weight={weight})");
+      if (RuleLog.IsOn()) ModLog.Every("ClimbAnimation.SetWeight", RuleLog.StatusSeconds, $"ClimbAnimation.SetWeight(weight={weight})");
       // Weight is clamped to 0..1.
       if (_graph.IsValid()) _output.SetWeight(Mathf.Clamp01(weight));
     }

@@ -80,7 +80,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Infrastructure
             {
                 if (RuleLog.IsOn())
                 {
-                    ModLog.Every("ClimbController.Update:idle", 2, $"ClimbController.Update: returns idle - enabled={enabled}, last result={LastResult}");
+                    ModLog.Every("ClimbController.Update:idle", RuleLog.StatusSeconds, $"ClimbController.Update: returns idle - enabled={enabled}, last result={LastResult}");
                 }
 
                 return;
@@ -111,7 +111,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Infrastructure
             {
                 if (RuleLog.IsOn())
                 {
-                    ModLog.Every("ClimbController.LateUpdate:skip", 2,
+                    ModLog.Every("ClimbController.LateUpdate:skip", RuleLog.StatusSeconds,
                         "ClimbController.LateUpdate: no palm IK - palms=" + (_palms != null ? "ready" : "<none>") +
                         $", climbing={Active == _player}");
                 }
@@ -154,7 +154,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Infrastructure
 
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ClimbController.StillActive", 2, $"ClimbController.StillActive: returns {ok} - active={Active}, enabled={enabled}");
+                ModLog.Every("ClimbController.StillActive", RuleLog.StatusSeconds, $"ClimbController.StillActive: returns {ok} - active={Active}, enabled={enabled}");
             }
 
             return ok;
@@ -183,7 +183,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Infrastructure
 
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ClimbController.FinishedNow", 0.25, $"ClimbController.FinishedNow: returns {done} - t={t:0.00}s, end={_end:0.00}s");
+                ModLog.Every("ClimbController.FinishedNow", RuleLog.FastFrameSeconds, $"ClimbController.FinishedNow: returns {done} - t={t:0.00}s, end={_end:0.00}s");
             }
 
             return done;
@@ -203,7 +203,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Infrastructure
                 : null;
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ClimbController.BrokenReason", 0.25, "ClimbController.BrokenReason: returns " + (reason ?? "<null: the climb goes on>"));
+                ModLog.Every("ClimbController.BrokenReason", RuleLog.FastFrameSeconds, "ClimbController.BrokenReason: returns " + (reason ?? "<null: the climb goes on>"));
             }
 
             return reason;
@@ -237,7 +237,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Infrastructure
 
             if (RuleLog.IsOn())
             {
-                ModLog.Every("LedgeClimb.Update", 0.25, $"LedgeClimb: climbing - t={t:0.00}s/{_end:0.00}s, {offset}, pos={_player.transform.position:F2}");
+                ModLog.Every("LedgeClimb.Update", RuleLog.FastFrameSeconds, $"LedgeClimb: climbing - t={t:0.00}s/{_end:0.00}s, {offset}, pos={_player.transform.position:F2}");
             }
         }
 
@@ -315,7 +315,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Infrastructure
                 $"ground={LedgeProbe.HeightAboveGround(_start):0.00}m, items hidden={_hidItems}");
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ClimbController.Begin:69", 2, $"ClimbController.Begin: returns {(Active == player && _anim.IsValid)} (line 69)");
+                ModLog.Every("ClimbController.Begin:69", RuleLog.StatusSeconds, $"ClimbController.Begin: returns {(Active == player && _anim.IsValid)} (line 69)");
             }
 
             // An invalid graph still leaves Active set; the next Update's BrokenReason then aborts
@@ -375,7 +375,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Infrastructure
                 bool gone = Active == null;
                 if (RuleLog.IsOn())
                 {
-                    ModLog.Every("ClimbController.Finish:75", 2, $"ClimbController.Finish: returns {gone} (line 75)");
+                    ModLog.Every("ClimbController.Finish:75", RuleLog.StatusSeconds, $"ClimbController.Finish: returns {gone} (line 75)");
                 }
 
                 return gone;
@@ -399,7 +399,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Infrastructure
                 $", items drawn again={_hidItems}, {LastResult}");
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ClimbController.Finish:88", 2, $"ClimbController.Finish: returns {Active == null} (line 88)");
+                ModLog.Every("ClimbController.Finish:88", RuleLog.StatusSeconds, $"ClimbController.Finish: returns {Active == null} (line 88)");
             }
 
             return Active == null;
@@ -450,7 +450,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Infrastructure
             bool ontop = completed && Mathf.Abs(climbed - _rise) <= OnTopTolerance;
             // An un-measured grip reports -1; the band check only judges a measured one.
             bool palmsOk = _midGripResidual >= 0f && _midGripResidual <= PalmResidualMax;
-            string residual = _midGripResidual >= 0f ? $"{_midGripResidual * 100f:0.0}cm" : "<not measured>";
+            string residual = _midGripResidual >= 0f ? $"{_midGripResidual * RuleLog.CentimetresPerMetre:0.0}cm" : "<not measured>";
             string result = $"{(completed ? "done" : "aborted")} ontop={ontop} palmsOk={palmsOk} rise={_rise:0.00}m " +
                             $"climbed={climbed:0.00}m palm={residual}";
             ModLog.Verbose("ClimbController.ResultText: returns " + result);
@@ -475,8 +475,8 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Infrastructure
 
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ClimbController.CheckPalmsOnce", 2, $"ClimbController.CheckPalmsOnce: t={t:0.00}s, " +
-                                                                  $"residual={residual * 100f:0.0}cm, " +
+                ModLog.Every("ClimbController.CheckPalmsOnce", RuleLog.StatusSeconds, $"ClimbController.CheckPalmsOnce: t={t:0.00}s, " +
+                                                                  $"residual={residual * RuleLog.CentimetresPerMetre:0.0}cm, " +
                                                                   $"checked={_palmsChecked}, due now={measure}");
             }
         }
@@ -491,9 +491,9 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Infrastructure
                   $"weight={_clipWeight:0.00}, " +
                   $"kinematic={_body != null && _body.isKinematic}"
                 : "not climbing";
-            if (ModLog.IsDue("ClimbController.ClimbFacts", 5))
+            if (ModLog.IsDue("ClimbController.ClimbFacts", RuleLog.DetailSeconds))
             {
-                ModLog.Every("ClimbController.ClimbFacts", 5, "ClimbController.ClimbFacts: returns " + summary);
+                ModLog.Every("ClimbController.ClimbFacts", RuleLog.DetailSeconds, "ClimbController.ClimbFacts: returns " + summary);
             }
 
             return summary;
@@ -503,7 +503,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Infrastructure
         {
             if (RuleLog.IsOn())
             {
-                ModLog.Every("ClimbController.Place", 2, $"ClimbController.Place(offset={offset})");
+                ModLog.Every("ClimbController.Place", RuleLog.StatusSeconds, $"ClimbController.Place(offset={offset})");
             }
 
             // Only up and _inward are applied, so the path never moves the player sideways from
@@ -524,7 +524,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Infrastructure
             {
                 if (RuleLog.IsOn())
                 {
-                    ModLog.Every("ClimbController.CheckInPlaceOnce:126", 2, $"ClimbController.CheckInPlaceOnce: returns (line 126) - inputs (t={t})");
+                    ModLog.Every("ClimbController.CheckInPlaceOnce:126", RuleLog.StatusSeconds, $"ClimbController.CheckInPlaceOnce: returns (line 126) - inputs (t={t})");
                 }
 
                 return;
@@ -538,7 +538,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Infrastructure
             {
                 if (RuleLog.IsOn())
                 {
-                    ModLog.Every("ClimbController.CheckInPlaceOnce:129", 2, $"ClimbController.CheckInPlaceOnce: returns (line 129) - inputs (t={t})");
+                    ModLog.Every("ClimbController.CheckInPlaceOnce:129", RuleLog.StatusSeconds, $"ClimbController.CheckInPlaceOnce: returns (line 129) - inputs (t={t})");
                 }
 
                 return;

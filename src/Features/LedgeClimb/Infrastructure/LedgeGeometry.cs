@@ -17,7 +17,7 @@ internal readonly struct LedgeGeometry : System.IEquatable<LedgeGeometry>
     {
         if (RuleLog.IsOn())
         {
-            ModLog.Every("LedgeGeometry.LedgeGeometry", 2.0, $"LedgeGeometry.LedgeGeometry(wallPoint={wallPoint}, wallNormal={wallNormal}, topPoint={topPoint})");
+            ModLog.Every("LedgeGeometry.LedgeGeometry", RuleLog.StatusSeconds, $"LedgeGeometry.LedgeGeometry(wallPoint={wallPoint}, wallNormal={wallNormal}, topPoint={topPoint})");
         }
 
         WallPoint = wallPoint;
@@ -43,9 +43,9 @@ internal readonly struct LedgeGeometry : System.IEquatable<LedgeGeometry>
     {
         string result = $"wall={WallPoint:F2}, normal={WallNormal:F2}, top={TopPoint:F2}";
         // Built before the check so the logged text and the return value are the same string.
-        if (ModLog.IsDue("LedgeGeometry.ToString", 5.0))
+        if (ModLog.IsDue("LedgeGeometry.ToString", RuleLog.DetailSeconds))
         {
-            ModLog.Every("LedgeGeometry.ToString", 5.0, $"LedgeGeometry.ToString: returns {result}");
+            ModLog.Every("LedgeGeometry.ToString", RuleLog.DetailSeconds, $"LedgeGeometry.ToString: returns {result}");
         }
 
         return result;
@@ -61,7 +61,7 @@ internal readonly struct LedgeGeometry : System.IEquatable<LedgeGeometry>
         bool result = (WallPoint, WallNormal, TopPoint).Equals((other.WallPoint, other.WallNormal, other.TopPoint));
         if (RuleLog.IsOn())
         {
-            RuleLog.Every("LedgeGeometry.Equals", 5.0, $"LedgeGeometry.Equals: returns {result}");
+            RuleLog.Every("LedgeGeometry.Equals", RuleLog.DetailSeconds, $"LedgeGeometry.Equals: returns {result}");
         }
 
         return result;
@@ -73,7 +73,7 @@ internal readonly struct LedgeGeometry : System.IEquatable<LedgeGeometry>
         bool result = obj is LedgeGeometry other && Equals(other);
         if (RuleLog.IsOn())
         {
-            RuleLog.Every("LedgeGeometry.Equals(object)", 5.0, $"LedgeGeometry.Equals(object): returns {result}");
+            RuleLog.Every("LedgeGeometry.Equals(object)", RuleLog.DetailSeconds, $"LedgeGeometry.Equals(object): returns {result}");
         }
 
         return result;
@@ -88,7 +88,7 @@ internal readonly struct LedgeGeometry : System.IEquatable<LedgeGeometry>
         int result = (WallPoint, WallNormal, TopPoint).GetHashCode();
         if (RuleLog.IsOn())
         {
-            RuleLog.Every("LedgeGeometry.GetHashCode", 5.0, $"LedgeGeometry.GetHashCode: returns {result}");
+            RuleLog.Every("LedgeGeometry.GetHashCode", RuleLog.DetailSeconds, $"LedgeGeometry.GetHashCode: returns {result}");
         }
 
         return result;
@@ -103,7 +103,7 @@ internal readonly struct LedgeGeometry : System.IEquatable<LedgeGeometry>
         bool result = left.Equals(right);
         if (RuleLog.IsOn())
         {
-            RuleLog.Every("LedgeGeometry.operator==", 5.0, $"LedgeGeometry.operator==: returns {result}");
+            RuleLog.Every("LedgeGeometry.operator==", RuleLog.DetailSeconds, $"LedgeGeometry.operator==: returns {result}");
         }
 
         return result;
@@ -115,7 +115,7 @@ internal readonly struct LedgeGeometry : System.IEquatable<LedgeGeometry>
         bool result = !left.Equals(right);
         if (RuleLog.IsOn())
         {
-            RuleLog.Every("LedgeGeometry.operator!=", 5.0, $"LedgeGeometry.operator!=: returns {result}");
+            RuleLog.Every("LedgeGeometry.operator!=", RuleLog.DetailSeconds, $"LedgeGeometry.operator!=: returns {result}");
         }
 
         return result;

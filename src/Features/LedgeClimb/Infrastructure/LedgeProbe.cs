@@ -84,7 +84,7 @@ internal static class LedgeProbe
         float result = UnityEngine.Physics.Raycast(feet + (UnityEngine.Vector3.up * LipMargin), UnityEngine.Vector3.down, out var ground, 6.1f, Mask, NoTriggers)
             ? UnityEngine.Mathf.Max(0f, feet.y - ground.point.y)
             : MaxGroundDrop;
-        if (RuleLog.IsOn()) { ModLog.Every("LedgeProbe.HeightAboveGround", 2.0, $"LedgeProbe.HeightAboveGround: returns {result:0.00}m - feet={feet:F2}"); }
+        if (RuleLog.IsOn()) { ModLog.Every("LedgeProbe.HeightAboveGround", RuleLog.StatusSeconds, $"LedgeProbe.HeightAboveGround: returns {result:0.00}m - feet={feet:F2}"); }
 
         return result;
     }
@@ -113,7 +113,7 @@ internal static class LedgeProbe
             normal = Flat(meets.normal, normal);
         }
 
-        if (RuleLog.IsOn()) { ModLog.Every("LedgeProbe.Lip", 2.0, $"LedgeProbe.Lip: returns {door:F2} - knee hit {kneeHit:F2}, reach {reach:0.00}m"); }
+        if (RuleLog.IsOn()) { ModLog.Every("LedgeProbe.Lip", RuleLog.StatusSeconds, $"LedgeProbe.Lip: returns {door:F2} - knee hit {kneeHit:F2}, reach {reach:0.00}m"); }
         return door;
     }
 
@@ -130,7 +130,7 @@ internal static class LedgeProbe
         bool result = !UnityEngine.Physics.CheckCapsule(
             top.point + (UnityEngine.Vector3.up * (StandRadius + foot)),
             top.point + (UnityEngine.Vector3.up * (StandHeight - StandRadius + foot)), StandRadius, Mask, NoTriggers);
-        if (RuleLog.IsOn()) { ModLog.Every("LedgeProbe.HeadroomFree", 2.0, $"LedgeProbe.HeadroomFree: returns {result} - top {top.point:F2}, clearance {foot:0.00}m"); }
+        if (RuleLog.IsOn()) { ModLog.Every("LedgeProbe.HeadroomFree", RuleLog.StatusSeconds, $"LedgeProbe.HeadroomFree: returns {result} - top {top.point:F2}, clearance {foot:0.00}m"); }
 
         return result;
     }
@@ -146,7 +146,7 @@ internal static class LedgeProbe
         UnityEngine.Vector3 feet, UnityEngine.Vector3 direction, float reachAboveFeet,
         in LedgeLimits limits, out LedgeGeometry geometry)
     {
-        if (RuleLog.IsOn()) { ModLog.Every("LedgeProbe.Read", 2.0, $"LedgeProbe.Read(feet={feet:F2}, direction={direction:F2}, reach={reachAboveFeet:0.00}m, " + $"limits={limits})"); }
+        if (RuleLog.IsOn()) { ModLog.Every("LedgeProbe.Read", RuleLog.StatusSeconds, $"LedgeProbe.Read(feet={feet:F2}, direction={direction:F2}, reach={reachAboveFeet:0.00}m, " + $"limits={limits})"); }
 
         // Every early return leaves this default; only a read that finds a top fills it.
         geometry = default;
@@ -156,7 +156,7 @@ internal static class LedgeProbe
         if (!UnityEngine.Physics.Raycast(feet + (UnityEngine.Vector3.up * KneeHeight), inward, out var wall, limits.MaxWallDistance + WallMargin, Mask, NoTriggers))
         {
             var walls0 = new LedgeShape(false, 0f, 0f, 0f, false);
-            if (RuleLog.IsOn()) { ModLog.Every("LedgeProbe.Read:result", 2.0, $"LedgeProbe.Read: returns {walls0} - " + "no wall at knee height"); }
+            if (RuleLog.IsOn()) { ModLog.Every("LedgeProbe.Read:result", RuleLog.StatusSeconds, $"LedgeProbe.Read: returns {walls0} - " + "no wall at knee height"); }
 
             return walls0;
         }
@@ -174,7 +174,7 @@ internal static class LedgeProbe
         {
             // An infinite height marks a wall whose top is out of reach.
             var tallWall = new LedgeShape(true, depth, float.PositiveInfinity, 0f, false);
-            if (RuleLog.IsOn()) { ModLog.Every("LedgeProbe.Read:result", 2.0, $"LedgeProbe.Read: returns {tallWall} - " + $"the wall goes on above {stand:0.00}m"); }
+            if (RuleLog.IsOn()) { ModLog.Every("LedgeProbe.Read:result", RuleLog.StatusSeconds, $"LedgeProbe.Read: returns {tallWall} - " + $"the wall goes on above {stand:0.00}m"); }
 
             return tallWall;
         }
@@ -184,7 +184,7 @@ internal static class LedgeProbe
         if (!FindTop(wall.point, intoWall, feet.y + stand, stand, limits.MinTopNormalY, out var top, out float topDepth))
         {
             var walls = new LedgeShape(true, depth, 0f, 0f, false);
-            if (RuleLog.IsOn()) { ModLog.Every("LedgeProbe.Read:result", 2.0, $"LedgeProbe.Read: returns {walls} - no top behind the wall"); }
+            if (RuleLog.IsOn()) { ModLog.Every("LedgeProbe.Read:result", RuleLog.StatusSeconds, $"LedgeProbe.Read: returns {walls} - no top behind the wall"); }
 
             return walls;
         }
@@ -196,7 +196,7 @@ internal static class LedgeProbe
         bool standable = HeadroomFree(top);
         geometry = new LedgeGeometry(door, normal, top.point);
         var result = new LedgeShape(true, lip, top.point.y - feet.y, top.normal.y, standable);
-        if (RuleLog.IsOn()) { ModLog.Every("LedgeProbe.Read:found", 2.0, $"LedgeProbe.Read: returns {result} - top at depth {topDepth:0.00}m, lip {door:F2}, knee " + $"wall {depth:0.00}m, headroom {standable}"); }
+        if (RuleLog.IsOn()) { ModLog.Every("LedgeProbe.Read:found", RuleLog.StatusSeconds, $"LedgeProbe.Read: returns {result} - top at depth {topDepth:0.00}m, lip {door:F2}, knee " + $"wall {depth:0.00}m, headroom {standable}"); }
 
         return result;
     }
@@ -256,7 +256,7 @@ internal static class LedgeProbe
             }
         }
 
-        if (RuleLog.IsOn()) { ModLog.Every("LedgeProbe.FindTop", 2.0, $"LedgeProbe.FindTop: returns {anything} - top={(anything ? top.point.ToString("F2") : "<none>")}, " + $"normalY={(anything ? top.normal.y.ToString("0.00") : "-")}, depth={depth:0.00}m"); }
+        if (RuleLog.IsOn()) { ModLog.Every("LedgeProbe.FindTop", RuleLog.StatusSeconds, $"LedgeProbe.FindTop: returns {anything} - top={(anything ? top.point.ToString("F2") : "<none>")}, " + $"normalY={(anything ? top.normal.y.ToString("0.00") : "-")}, depth={depth:0.00}m"); }
 
         return anything;
     }
@@ -270,12 +270,12 @@ internal static class LedgeProbe
     /// <param name="fallback">The direction returned when <paramref name="v" /> has no horizontal component.</param>
     private static UnityEngine.Vector3 Flat(UnityEngine.Vector3 v, UnityEngine.Vector3 fallback)
     {
-        if (RuleLog.IsOn()) { ModLog.Every("LedgeProbe.Flat", 2.0, $"LedgeProbe.Flat(v={v}, fallback={fallback})"); }
+        if (RuleLog.IsOn()) { ModLog.Every("LedgeProbe.Flat", RuleLog.StatusSeconds, $"LedgeProbe.Flat(v={v}, fallback={fallback})"); }
 
         v.y = 0f;
         // A squared threshold of 0.0001 means a horizontal length under 0.01.
         var result = v.sqrMagnitude > 0.0001f ? v.normalized : fallback;
-        if (RuleLog.IsOn()) { ModLog.Every("LedgeProbe.Flat:67", 2.0, $"LedgeProbe.Flat: returns {result} (line 67)"); }
+        if (RuleLog.IsOn()) { ModLog.Every("LedgeProbe.Flat:67", RuleLog.StatusSeconds, $"LedgeProbe.Flat: returns {result} (line 67)"); }
 
         return result;
     }

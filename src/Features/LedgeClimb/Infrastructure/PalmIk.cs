@@ -77,14 +77,14 @@ internal sealed class PalmIk
         // No bone is touched, so the animated pose stands as it is.
         if (weight <= 0f)
         {
-            if (RuleLog.IsOn()) { ModLog.Every("PalmIk.Apply:off", 2.0, $"PalmIk.Apply: weight={weight:0.00}, nothing to do"); }
+            if (RuleLog.IsOn()) { ModLog.Every("PalmIk.Apply:off", RuleLog.StatusSeconds, $"PalmIk.Apply: weight={weight:0.00}, nothing to do"); }
 
             return 0f;
         }
 
         // Each arm is solved independently, and the larger miss is reported.
         float residual = UnityEngine.Mathf.Max(Solve(_left, weight), Solve(_right, weight));
-        if (RuleLog.IsOn()) { ModLog.Every("PalmIk.Apply", 0.5, $"PalmIk.Apply: weight={weight:0.00}, residual={residual * 100f:0.0}cm"); }
+        if (RuleLog.IsOn()) { ModLog.Every("PalmIk.Apply", RuleLog.FrameSeconds, $"PalmIk.Apply: weight={weight:0.00}, residual={residual * RuleLog.CentimetresPerMetre:0.0}cm"); }
 
         return residual;
     }
@@ -116,7 +116,7 @@ internal sealed class PalmIk
         var pulled = UnityEngine.Vector3.Lerp(wrist, target, weight);
         var residual = TwoBoneIk.Solve(arm.Upper, arm.Lower, arm.Hand, pulled);
         arm.Hand.rotation = handRotation;
-        if (RuleLog.IsOn()) { ModLog.Every("PalmIk.Solve." + arm.Hand.name, 0.5, $"PalmIk.Solve: {arm.Hand.name} " + $"moved {UnityEngine.Vector3.Distance(wrist, pulled) * 100f:0.0}cm, " + $"residual={residual * 100f:0.0}cm"); }
+        if (RuleLog.IsOn()) { ModLog.Every("PalmIk.Solve." + arm.Hand.name, RuleLog.FrameSeconds, $"PalmIk.Solve: {arm.Hand.name} " + $"moved {UnityEngine.Vector3.Distance(wrist, pulled) * RuleLog.CentimetresPerMetre:0.0}cm, " + $"residual={residual * RuleLog.CentimetresPerMetre:0.0}cm"); }
 
         return residual;
     }
@@ -129,7 +129,7 @@ internal sealed class PalmIk
     {
         private Arm(UnityEngine.Transform upper, UnityEngine.Transform lower, UnityEngine.Transform hand)
         {
-            if (RuleLog.IsOn()) { ModLog.Every("Arm.Arm", 2.0, $"Arm.Arm(upper={upper}, lower={lower}, hand={hand})"); }
+            if (RuleLog.IsOn()) { ModLog.Every("Arm.Arm", RuleLog.StatusSeconds, $"Arm.Arm(upper={upper}, lower={lower}, hand={hand})"); }
 
             Upper = upper;
             Lower = lower;

@@ -26,7 +26,7 @@ internal static class TwoBoneIk
     /// <returns>The distance left between the end and the target, in metres.</returns>
     internal static float Solve(UnityEngine.Transform upper, UnityEngine.Transform lower, UnityEngine.Transform end, UnityEngine.Vector3 target)
     {
-        if (RuleLog.IsOn()) { ModLog.Every("TwoBoneIk.Solve", 2.0, $"TwoBoneIk.Solve(upper={upper}, lower={lower}, end={end}, target={target})"); }
+        if (RuleLog.IsOn()) { ModLog.Every("TwoBoneIk.Solve", RuleLog.StatusSeconds, $"TwoBoneIk.Solve(upper={upper}, lower={lower}, end={end}, target={target})"); }
 
         var shoulder = upper.position;
         var elbow = lower.position;
@@ -94,7 +94,7 @@ internal static class TwoBoneIk
 
         // Read after both bones are set, so it reflects the hand's new position.
         float residual = UnityEngine.Vector3.Distance(end.position, target);
-        if (RuleLog.IsOn()) { ModLog.Every("TwoBoneIk.Solve:46", 2.0, $"TwoBoneIk.Solve: returns {residual} (line 46)"); }
+        if (RuleLog.IsOn()) { ModLog.Every("TwoBoneIk.Solve:46", RuleLog.StatusSeconds, $"TwoBoneIk.Solve: returns {residual} (line 46)"); }
 
         return residual;
     }
@@ -109,9 +109,9 @@ internal static class TwoBoneIk
         // Unity normalizes a near-zero vector to zero, which gives a dot of 0 and so a 90° result.
         var result = UnityEngine.Mathf.Acos(
             UnityEngine.Mathf.Clamp(UnityEngine.Vector3.Dot(from.normalized, to.normalized), -1f, 1f));
-        if (ModLog.IsDue("TwoBoneIk.Angle", 5.0))
+        if (ModLog.IsDue("TwoBoneIk.Angle", RuleLog.DetailSeconds))
         {
-            ModLog.Every("TwoBoneIk.Angle", 5.0, $"TwoBoneIk.Angle: returns {result * UnityEngine.Mathf.Rad2Deg:0.0}deg - from={from:F3}, to={to:F3}");
+            ModLog.Every("TwoBoneIk.Angle", RuleLog.DetailSeconds, $"TwoBoneIk.Angle: returns {result * UnityEngine.Mathf.Rad2Deg:0.0}deg - from={from:F3}, to={to:F3}");
         }
 
         return result;
