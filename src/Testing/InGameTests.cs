@@ -1,6 +1,7 @@
 using System.Linq;
 using GrabAndClimbIt.Bootstrap;
 using GrabAndClimbIt.Configuration;
+using GrabAndClimbIt.Features.LedgeClimb.Infrastructure;
 using KydlCore.Common;
 using KydlCore.Core;
 
@@ -66,7 +67,7 @@ namespace GrabAndClimbIt.Testing
         /// </summary>
         internal static string Startup_LedgeClimbAssetsLoaded()
         {
-            Features.LedgeClimb.Infrastructure.LedgeClimbFeature f = Features.LedgeClimb.Infrastructure.LedgeClimbFeature.Instance;
+            LedgeClimbFeature f = LedgeClimbFeature.Instance;
             if (f == null)
                 return "FAIL: LedgeClimbFeature was not installed";
             // The missing instance is checked before the EnableMod skip, so an uninstalled feature

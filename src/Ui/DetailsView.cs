@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using KydlCore.Ui;
 using UnityEngine;
 using UnityEngine.UIElements;
@@ -11,7 +12,7 @@ namespace GrabAndClimbIt.Ui
     internal sealed class DetailGroup
     {
         internal readonly string Title;
-        internal readonly System.Collections.Generic.List<DetailRow> Rows = new System.Collections.Generic.List<DetailRow>();
+        internal readonly List<DetailRow> Rows = new List<DetailRow>();
 
         internal DetailGroup(string title)
         {
@@ -65,14 +66,14 @@ namespace GrabAndClimbIt.Ui
         private const float ValueWidth = 140f;
         private const float RowGap = 2f;
 
-        internal static VisualElement Build(System.Collections.Generic.IList<DetailGroup> groups,
+        internal static VisualElement Build(IList<DetailGroup> groups,
             string qualityHeader, string maxQualityHeader)
         {
             var box = new VisualElement { name = "kydl-details" };
             box.style.flexShrink = 0f;
             int rows = 0;
             // A null list builds an empty box and logs 0 groups.
-            foreach (var g in groups ?? new System.Collections.Generic.List<DetailGroup>())
+            foreach (var g in groups ?? new List<DetailGroup>())
                 rows += AddGroup(box, g, qualityHeader, maxQualityHeader);
             UiLog.Verbose("DetailsView: " + (groups != null ? groups.Count : 0) + " group(s), " + rows
                 + " row(s)");

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using KydlCore.Ui;
 using UnityEngine;
 using UnityEngine.UIElements;
@@ -214,7 +215,7 @@ internal static class ModelViewportView
             e.StopPropagation();
             UiLog.Verbose("ModelViewportView: " + (_panning ? "pan" : "rotate") + " drag started at " + P(_last)
                           + " (button " + e.button + ", pointer " + e.pointerId
-                          + ", frame " + FrameHeightPx().ToString("0", System.Globalization.CultureInfo.InvariantCulture) + " UI px high)");
+                          + ", frame " + FrameHeightPx().ToString("0", CultureInfo.InvariantCulture) + " UI px high)");
         }
 
         /// <summary>Pointer move during a drag: turn or pan; the model is redrawn only when the state actually changed.</summary>
@@ -288,7 +289,7 @@ internal static class ModelViewportView
         {
             // Only the vertical wheel delta zooms.
             var changed = _orbit.Wheel(e.delta.y);
-            Changed(changed, "wheel " + e.delta.y.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture));
+            Changed(changed, "wheel " + e.delta.y.ToString("0.##", CultureInfo.InvariantCulture));
             e.StopPropagation();
         }
 
@@ -311,9 +312,9 @@ internal static class ModelViewportView
                 return;
             }
 
-            UiLog.Verbose("ModelViewportView: frame " + rect.width.ToString("0", System.Globalization.CultureInfo.InvariantCulture)
-                          + "x" + rect.height.ToString("0", System.Globalization.CultureInfo.InvariantCulture) + " UI px x "
-                          + ppp.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture) + " = " + width + "x" + height + " screen px");
+            UiLog.Verbose("ModelViewportView: frame " + rect.width.ToString("0", CultureInfo.InvariantCulture)
+                          + "x" + rect.height.ToString("0", CultureInfo.InvariantCulture) + " UI px x "
+                          + ppp.ToString("0.###", CultureInfo.InvariantCulture) + " = " + width + "x" + height + " screen px");
             // When the scene makes a new texture it has to be handed to the image again, or the
             // image keeps showing the old one.
             if (_scene.Resize(width, height))
@@ -389,7 +390,7 @@ internal static class ModelViewportView
             UiLog.Verbose("ModelViewportView: viewport closed, 3D scene of '" + _modelId + "' disposed");
         }
 
-        private static string P(Vector2 v) => "(" + v.x.ToString("0", System.Globalization.CultureInfo.InvariantCulture)
-                                              + ", " + v.y.ToString("0", System.Globalization.CultureInfo.InvariantCulture) + ")";
+        private static string P(Vector2 v) => "(" + v.x.ToString("0", CultureInfo.InvariantCulture)
+                                              + ", " + v.y.ToString("0", CultureInfo.InvariantCulture) + ")";
     }
 }

@@ -3,6 +3,8 @@ namespace GrabAndClimbIt.Testing.TestHooks
     using System;
     using System.Collections.Generic;
     using GrabAndClimbIt.Core;
+    using KydlCore.Common;
+    using UnityEngine;
 
     // A square grid of ground heights, the half on each side plus the central cell.
     // Every cell has a height, or nothing where no terrain was hit.
@@ -16,7 +18,7 @@ namespace GrabAndClimbIt.Testing.TestHooks
         private const int Halves = 2;
 
         // The grid's centre, and its half size in cells.
-        private readonly UnityEngine.Vector3 _centre;
+        private readonly Vector3 _centre;
         private readonly int _half;
         private readonly float?[,] _height;
 
@@ -29,7 +31,7 @@ namespace GrabAndClimbIt.Testing.TestHooks
         // The distance across that one cell stands for
         private readonly float _step;
 
-        internal HillGrid(UnityEngine.Vector3 centre, int half, float step)
+        internal HillGrid(Vector3 centre, int half, float step)
         {
             this._centre = centre;
             this._half = half;
@@ -54,7 +56,7 @@ namespace GrabAndClimbIt.Testing.TestHooks
             // Takes the upper middle value of the sorted heights: with four hits, index 2. Zero
             // when nothing was hit.
             this.Flat = all.Count > 0 ? all[all.Count / Halves] : 0f;
-            KydlCore.Common.ModLog.Verbose($"HillGrid: {this._size}x{this._size} cells of {step:0.0}m around {centre:F0}, {this.Hits} hits, " +
+            ModLog.Verbose($"HillGrid: {this._size}x{this._size} cells of {step:0.0}m around {centre:F0}, {this.Hits} hits, " +
                 $"flat ground {this.Flat:0.0}m");
         }
 
@@ -66,9 +68,9 @@ namespace GrabAndClimbIt.Testing.TestHooks
 
         // Every rise of at least the given height, whether gained ground or lost ground, as where it is, its
         // height, how steeply it rises and how wide it is in cells.
-        internal List<(UnityEngine.Vector3 Pos, float Rise, float Steep, int Cells)> Hills(float minRise)
+        internal List<(Vector3 Pos, float Rise, float Steep, int Cells)> Hills(float minRise)
         {
-            var found = new List<(UnityEngine.Vector3 Pos, float Rise, float Steep, int Cells)>();
+            var found = new List<(Vector3 Pos, float Rise, float Steep, int Cells)>();
             for (int i = 0; i < this._size; i++)
             {
                 for (int j = 0; j < this._size; j++)
@@ -77,7 +79,7 @@ namespace GrabAndClimbIt.Testing.TestHooks
                 }
             }
 
-            KydlCore.Common.ModLog.Verbose($"HillGrid.Hills: returns {found.Count} hill(s) - minRise={minRise:0.0}m");
+            ModLog.Verbose($"HillGrid.Hills: returns {found.Count} hill(s) - minRise={minRise:0.0}m");
 
             return found;
         }
@@ -91,9 +93,9 @@ namespace GrabAndClimbIt.Testing.TestHooks
                 all.Add(ground);
             }
 
-            if (GrabAndClimbIt.Core.RuleLog.IsOn())
+            if (RuleLog.IsOn())
             {
-                KydlCore.Common.ModLog.Every("HillGrid.Sample", RuleLog.DetailSeconds, $"HillGrid.Sample: returns {(value.HasValue ? value.Value.ToString("0.00") : "<no hit>")} at ({i}, {j})");
+                ModLog.Every("HillGrid.Sample", RuleLog.DetailSeconds, $"HillGrid.Sample: returns {(value.HasValue ? value.Value.ToString("0.00") : "<no hit>")} at ({i}, {j})");
             }
 
             return value;
@@ -106,7 +108,7 @@ namespace GrabAndClimbIt.Testing.TestHooks
 
         private float Z(int j) => this._centre.z + ((j - this._half) * this._step);
 
-        private void AddHillAt(int i, int j, float minRise, List<(UnityEngine.Vector3 Pos, float Rise, float Steep, int Cells)> found)
+        private void AddHillAt(int i, int j, float minRise, List<(Vector3 Pos, float Rise, float Steep, int Cells)> found)
         {
             // Cells already taken by an earlier hill, cells with no terrain, and cells within
             // minRise of the flat ground never start a new hill.
@@ -126,13 +128,13 @@ namespace GrabAndClimbIt.Testing.TestHooks
             {
                 // The x and z are the mean of the cell positions, and the y is the highest or
                 // lowest point. The rise is negative for a hollow.
-                found.Add((new UnityEngine.Vector3(grew.SumX / grew.Cells, grew.Extreme, grew.SumZ / grew.Cells),
+                found.Add((new Vector3(grew.SumX / grew.Cells, grew.Extreme, grew.SumZ / grew.Cells),
                     grew.Extreme - this.Flat,
                     grew.Steep,
                     grew.Cells));
             }
 
-            KydlCore.Common.ModLog.Verbose($"HillGrid.AddHillAt: ({i}, {j}) sign {sign} -> {grew.Cells} cells, kept " +
+            ModLog.Verbose($"HillGrid.AddHillAt: ({i}, {j}) sign {sign} -> {grew.Cells} cells, kept " +
                 $"{grew.Cells >= MinHillCells}");
         }
 
@@ -187,7 +189,7 @@ namespace GrabAndClimbIt.Testing.TestHooks
                     this.Take(cellI, cellJ);
                 }
 
-                KydlCore.Common.ModLog.Verbose($"HillGrid.Flood.Run: from ({i}, {j}) {this.Cells} cells, extreme {this.Extreme:0.0}m, " +
+                ModLog.Verbose($"HillGrid.Flood.Run: from ({i}, {j}) {this.Cells} cells, extreme {this.Extreme:0.0}m, " +
                     $"steepest {this.Steep:0}deg");
             }
 
@@ -206,9 +208,9 @@ namespace GrabAndClimbIt.Testing.TestHooks
                     this.Visit(i + di, j + dj, height);
                 }
 
-                if (GrabAndClimbIt.Core.RuleLog.IsOn())
+                if (RuleLog.IsOn())
                 {
-                    KydlCore.Common.ModLog.Every("HillGrid.Flood.Take", RuleLog.DetailSeconds, $"HillGrid.Flood.Take: cell ({i}, {j}) at {height:0.00}m, {this.Cells} cells so far");
+                    ModLog.Every("HillGrid.Flood.Take", RuleLog.DetailSeconds, $"HillGrid.Flood.Take: cell ({i}, {j}) at {height:0.00}m, {this.Cells} cells so far");
                 }
             }
 
@@ -225,7 +227,7 @@ namespace GrabAndClimbIt.Testing.TestHooks
                 // This is measured to every neighbour that has a height, including ones outside
                 // the hill. That way the drop at its edge counts: a 4 m difference over a 4 m step
                 // gives 45 degrees.
-                this.Steep = Math.Max(this.Steep, UnityEngine.Mathf.Atan(Math.Abs(height.Value - from) / this._grid._step) * UnityEngine.Mathf.Rad2Deg);
+                this.Steep = Math.Max(this.Steep, Mathf.Atan(Math.Abs(height.Value - from) / this._grid._step) * Mathf.Rad2Deg);
                 // Only cells beyond the flat by at least minRise on the same side join. Because of
                 // this, a hill never merges with a hollow beside it.
                 if (!this._grid._seen[na, nb] && ((height.Value - this._grid.Flat) * this._sign) >= this._minRise)
@@ -234,18 +236,18 @@ namespace GrabAndClimbIt.Testing.TestHooks
                     this._queue.Enqueue((na, nb));
                 }
 
-                if (GrabAndClimbIt.Core.RuleLog.IsOn())
+                if (RuleLog.IsOn())
                 {
-                    KydlCore.Common.ModLog.Every("HillGrid.Flood.Visit", RuleLog.DetailSeconds, $"HillGrid.Flood.Visit: ({na}, {nb}) at {height.Value:0.00}m, queue {this._queue.Count}");
+                    ModLog.Every("HillGrid.Flood.Visit", RuleLog.DetailSeconds, $"HillGrid.Flood.Visit: ({na}, {nb}) at {height.Value:0.00}m, queue {this._queue.Count}");
                 }
             }
 
             private bool Inside(int a, int b)
             {
                 bool inside = a >= 0 && b >= 0 && a < this._grid._size && b < this._grid._size;
-                if (GrabAndClimbIt.Core.RuleLog.IsOn())
+                if (RuleLog.IsOn())
                 {
-                    KydlCore.Common.ModLog.Every("HillGrid.Flood.Inside", RuleLog.DetailSeconds, $"HillGrid.Flood.Inside: returns {inside} for ({a}, {b})");
+                    ModLog.Every("HillGrid.Flood.Inside", RuleLog.DetailSeconds, $"HillGrid.Flood.Inside: returns {inside} for ({a}, {b})");
                 }
 
                 return inside;

@@ -2,7 +2,11 @@ namespace GrabAndClimbIt.Testing.TestHooks
 {
     using System;
     using System.Collections.Generic;
+    using System.IO;
     using System.Linq;
+    using GrabAndClimbIt.Core;
+    using KydlCore.Common;
+    using UnityEngine;
 
     internal static class HillHooks
     {
@@ -22,7 +26,7 @@ namespace GrabAndClimbIt.Testing.TestHooks
         private const float FarRiseDistance = 3f;
 
         // The layers a ray thrown down from the sky takes as the ground.
-        private static int TerrainMask => UnityEngine.LayerMask.GetMask(new string[] { "terrain", "static_solid", "Default" });
+        private static int TerrainMask => LayerMask.GetMask(new string[] { "terrain", "static_solid", "Default" });
 
         // Where the ground is by a ray, falling back to the zone system's height and then to the player's own.
         private static float GroundOrFallback(float x, float z, Player p)
@@ -39,11 +43,11 @@ namespace GrabAndClimbIt.Testing.TestHooks
             else if (ZoneSystem.instance != null)
             {
                 // The zone system is asked at height 0. Only x and z are given as the point.
-                value = ZoneSystem.instance.GetGroundHeight(new UnityEngine.Vector3(x, 0f, z));
+                value = ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0f, z));
                 from = "zone system";
             }
 
-            KydlCore.Common.ModLog.Verbose($"HillHooks.GroundOrFallback: returns {value:0.00}m from the {from} - x={x:0.0}, z={z:0.0}");
+            ModLog.Verbose($"HillHooks.GroundOrFallback: returns {value:0.00}m from the {from} - x={x:0.0}, z={z:0.0}");
 
             return value;
         }
@@ -54,13 +58,13 @@ namespace GrabAndClimbIt.Testing.TestHooks
             // The ray starts at 400 m and runs 600 m, so only ground between -200 m and 400 m is
             // found.
             const float SkyY = 400f;
-            bool hit = UnityEngine.Physics.Raycast(
-                new UnityEngine.Vector3(x, SkyY, z),
-                UnityEngine.Vector3.down,
-                out UnityEngine.RaycastHit info,
+            bool hit = Physics.Raycast(
+                new Vector3(x, SkyY, z),
+                Vector3.down,
+                out RaycastHit info,
                 600f,
                 TerrainMask,
-                UnityEngine.QueryTriggerInteraction.Ignore);
+                QueryTriggerInteraction.Ignore);
             // On a miss y is 0, which is not a real height, so callers must go by the return
             // value.
             y = hit ? info.point.y : 0f;
@@ -68,12 +72,12 @@ namespace GrabAndClimbIt.Testing.TestHooks
         }
 
         // Every hill near the player, as its top with the rise and the steepness of the head
-        [KydlCore.Common.TestHook("GrabAndClimbIt.findHills")]
+        [TestHook("GrabAndClimbIt.findHills")]
         private static string FindHills(double radius = 200.0, double step = 4.0, double minRise = 2.0)
         {
-            if (GrabAndClimbIt.Core.RuleLog.IsOn())
+            if (RuleLog.IsOn())
             {
-                KydlCore.Common.ModLog.Verbose($"HillHooks.FindHills(radius={radius}, step={step}, minRise={minRise})");
+                ModLog.Verbose($"HillHooks.FindHills(radius={radius}, step={step}, minRise={minRise})");
             }
 
             Player player = Player.m_localPlayer;
@@ -82,7 +86,7 @@ namespace GrabAndClimbIt.Testing.TestHooks
                 return "no player";
             }
 
-            UnityEngine.Vector3 c = player.transform.position;
+            Vector3 c = player.transform.position;
             // Half the side is truncated: radius 200 and step 4 give 50, which is 101 x 101 =
             // 10201 rays.
             var grid = new HillGrid(c, (int)(radius / step), (float)step);
@@ -94,27 +98,27 @@ namespace GrabAndClimbIt.Testing.TestHooks
             float flat = grid.Flat;
 
             // The hills that rise or fall the most first, lost ground included.
-            System.Collections.Generic.List<(UnityEngine.Vector3 Pos, float Rise, float Steep, int Cells)> all = grid.Hills((float)minRise);
+            List<(Vector3 Pos, float Rise, float Steep, int Cells)> all = grid.Hills((float)minRise);
             // The list is refilled on every call, so the indices hillSpot takes always match the
             // order of the latest output.
             s_hills.Clear();
-            System.Collections.Generic.List<(UnityEngine.Vector3 Pos, float Rise, float Steep, int Cells)> best = all
+            List<(Vector3 Pos, float Rise, float Steep, int Cells)> best = all
                 .OrderByDescending(f => Math.Abs(f.Rise))
                 .Take(8)
                 .ToList();
             s_hills.AddRange(best.Select(f => f.Pos));
             string output = best.Count.ToString() + " hills: " + string.Join("; ", best.Select((f, k) => $"#{k} ({f.Pos.x:0}, {f.Pos.z:0}) top {f.Pos.y:0.0}, rise {f.Rise:0.0} m, steepest {f.Steep:0} deg, {f.Cells} cells"));
-            KydlCore.Common.ModLog.Info($"HillHooks: scanned {grid.Hits} points around {c:F0}, flat ground {flat:0.0} - {output}");
+            ModLog.Info($"HillHooks: scanned {grid.Hits} points around {c:F0}, flat ground {flat:0.0} - {output}");
             return output;
         }
 
         // Stands the player on the ground at the given point.
-        [KydlCore.Common.TestHook("GrabAndClimbIt.goTo")]
+        [TestHook("GrabAndClimbIt.goTo")]
         private static string GoTo(double x, double z)
         {
-            if (GrabAndClimbIt.Core.RuleLog.IsOn())
+            if (RuleLog.IsOn())
             {
-                KydlCore.Common.ModLog.Verbose($"HillHooks.GoTo(x={x}, z={z})");
+                ModLog.Verbose($"HillHooks.GoTo(x={x}, z={z})");
             }
 
             Player player = Player.m_localPlayer;
@@ -126,20 +130,20 @@ namespace GrabAndClimbIt.Testing.TestHooks
             // Where the ground truly is, then just above it so the feet settle onto it.
             float y = GroundOrFallback((float)x, (float)z, player);
             // The player is placed 0.3 m above the found ground, so they do not start inside it.
-            var at = new UnityEngine.Vector3((float)x, y + 0.3f, (float)z);
-            Teleport(player, at, UnityEngine.Vector3.forward);
+            var at = new Vector3((float)x, y + 0.3f, (float)z);
+            Teleport(player, at, Vector3.forward);
             string here = "player at " + at.ToString("F1");
-            KydlCore.Common.ModLog.Info("HillHooks: " + here);
+            ModLog.Info("HillHooks: " + here);
             return here;
         }
 
         // Writes the ground at every step of a grid around the player to a file.
-        [KydlCore.Common.TestHook("GrabAndClimbIt.terrainMap")]
+        [TestHook("GrabAndClimbIt.terrainMap")]
         private static string TerrainMap(double radius = 300.0, double step = 5.0)
         {
-            if (GrabAndClimbIt.Core.RuleLog.IsOn())
+            if (RuleLog.IsOn())
             {
-                KydlCore.Common.ModLog.Verbose($"HillHooks.TerrainMap(radius={radius}, step={step})");
+                ModLog.Verbose($"HillHooks.TerrainMap(radius={radius}, step={step})");
             }
 
             Player p = Player.m_localPlayer;
@@ -148,11 +152,11 @@ namespace GrabAndClimbIt.Testing.TestHooks
                 return "no player";
             }
 
-            UnityEngine.Vector3 c = p.transform.position;
+            Vector3 c = p.transform.position;
             // The file is overwritten on every call.
-            string dir = System.IO.Path.Combine(BepInEx.Paths.CachePath, "GrabAndClimbIt");
-            System.IO.Directory.CreateDirectory(dir);
-            string path = System.IO.Path.Combine(dir, "terrain-map.csv");
+            string dir = Path.Combine(BepInEx.Paths.CachePath, "GrabAndClimbIt");
+            Directory.CreateDirectory(dir);
+            string path = Path.Combine(dir, "terrain-map.csv");
             var writer = new TerrainMapWriter();
             // Both ends are included: radius 300 and step 5 give 121 x 121 = 14641 points.
             for (float dx = -(float)radius; dx <= radius; dx += (float)step)
@@ -163,19 +167,19 @@ namespace GrabAndClimbIt.Testing.TestHooks
                 }
             }
 
-            System.IO.File.WriteAllText(path, writer.Csv);
+            File.WriteAllText(path, writer.Csv);
             string s = writer.Summary;
-            KydlCore.Common.ModLog.Info("HillHooks: " + s + " -> " + path);
+            ModLog.Info("HillHooks: " + s + " -> " + path);
             return s;
         }
 
         // Stands the player on a pitch of more than the given number of degrees under the head of the hill at the given index from findHills.
-        [KydlCore.Common.TestHook("GrabAndClimbIt.hillSpot")]
+        [TestHook("GrabAndClimbIt.hillSpot")]
         private static string HillSpot(double index, double degrees)
         {
-            if (GrabAndClimbIt.Core.RuleLog.IsOn())
+            if (RuleLog.IsOn())
             {
-                KydlCore.Common.ModLog.Verbose($"HillHooks.HillSpot(index={index}, degrees={degrees})");
+                ModLog.Verbose($"HillHooks.HillSpot(index={index}, degrees={degrees})");
             }
 
             Player player = Player.m_localPlayer;
@@ -193,12 +197,12 @@ namespace GrabAndClimbIt.Testing.TestHooks
                 return $"no hill {n} (found {s_hills.Count}; run findHills first)";
             }
 
-            UnityEngine.Vector3 hill = s_hills[n];
+            Vector3 hill = s_hills[n];
             var spot = new SlopeSpot(hill, (float)degrees);
             for (int d = 0; d < SearchDirections; d++)
             {
                 // Each step turns world forward (+z) 10 degrees about the vertical.
-                UnityEngine.Vector3 direction = UnityEngine.Quaternion.AngleAxis(d * DirectionStepDegrees, UnityEngine.Vector3.up) * UnityEngine.Vector3.forward;
+                Vector3 direction = Quaternion.AngleAxis(d * DirectionStepDegrees, Vector3.up) * Vector3.forward;
                 for (float dist = SearchStart; dist < SearchEnd; dist += SearchStep)
                 {
                     spot.Try(hill + (direction * dist), direction);
@@ -206,11 +210,11 @@ namespace GrabAndClimbIt.Testing.TestHooks
             }
 
             float angle = spot.Angle;
-            UnityEngine.Vector3 at = spot.At;
-            UnityEngine.Vector3 dir = spot.Dir;
+            Vector3 at = spot.At;
+            Vector3 dir = spot.Dir;
 
             // The feet step back off the spot, away from the way it faces uphill, and stand just above the ground there; the ground one and three metres ahead is read for the rise.
-            UnityEngine.Vector3 feet = at - dir * 0.6f;
+            Vector3 feet = at - dir * 0.6f;
             Ground(feet.x, feet.z, out float groundFeet);
             feet.y = groundFeet + StandLift;
             Ground(at.x + dir.x, at.z + dir.z, out float near);
@@ -218,32 +222,32 @@ namespace GrabAndClimbIt.Testing.TestHooks
             Teleport(player, feet, dir);
             // Both rises are measured from the spot's own height, not from the feet.
             string output = $"hill {n}: at {feet:F2} facing uphill {dir:F2}, slope ahead {angle:0} deg (asked {degrees}), rise over 1 m {near - at.y:0.00} m, over 3 m {far - at.y:0.00} m";
-            KydlCore.Common.ModLog.Info("HillHooks: " + output);
+            ModLog.Info("HillHooks: " + output);
             return output;
         }
 
         // Moves the player to a place and turns it to face the given way.
-        private static void Teleport(Player p, UnityEngine.Vector3 pos, UnityEngine.Vector3 facing)
+        private static void Teleport(Player p, Vector3 pos, Vector3 facing)
         {
-            UnityEngine.Rigidbody body = p.GetComponent<UnityEngine.Rigidbody>();
+            Rigidbody body = p.GetComponent<Rigidbody>();
             // Transform and rigidbody are both moved and the velocity is cleared. This stops
             // physics from carrying the old position or momentum into the next step.
             p.transform.position = pos;
-            p.transform.rotation = UnityEngine.Quaternion.LookRotation(facing);
+            p.transform.rotation = Quaternion.LookRotation(facing);
             if (body != null)
             {
                 body.position = pos;
-                body.linearVelocity = UnityEngine.Vector3.zero;
+                body.linearVelocity = Vector3.zero;
             }
 
             p.SetLookDir(facing, 0f);
             // Makes colliders and raycasts see the new position at once, without waiting for the
             // next physics step.
-            UnityEngine.Physics.SyncTransforms();
+            Physics.SyncTransforms();
         }
         /// <summary>
         /// Filled only by findHills and read by hillSpot. It lasts between calls.
         /// </summary>
-        private static readonly System.Collections.Generic.List<UnityEngine.Vector3> s_hills = new System.Collections.Generic.List<UnityEngine.Vector3>();
+        private static readonly List<Vector3> s_hills = new List<Vector3>();
     }
 }

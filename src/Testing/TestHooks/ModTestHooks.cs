@@ -22,7 +22,7 @@ namespace GrabAndClimbIt.Testing.TestHooks
 
         // Runs what this mod's own tests can prove, from inside a real running game.
         [TestHook("GrabAndClimbIt.selftest")]
-        private static string SelfTest() => KydlCore.Common.TestLabSupport.RunInGameTests(typeof(InGameTests), true);
+        private static string SelfTest() => TestLabSupport.RunInGameTests(typeof(InGameTests), true);
 
         [TestHook("GrabAndClimbIt.featureRunning")]
         private static bool FeatureRunning(string id)

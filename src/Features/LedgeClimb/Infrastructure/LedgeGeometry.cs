@@ -13,7 +13,7 @@ internal readonly struct LedgeGeometry : System.IEquatable<LedgeGeometry>
     /// <summary>
     /// Stores the three points exactly as given; nothing is normalized or checked here.
     /// </summary>
-    internal LedgeGeometry(UnityEngine.Vector3 wallPoint, UnityEngine.Vector3 wallNormal, UnityEngine.Vector3 topPoint)
+    internal LedgeGeometry(Vector3 wallPoint, Vector3 wallNormal, Vector3 topPoint)
     {
         if (RuleLog.IsOn())
         {
@@ -26,17 +26,17 @@ internal readonly struct LedgeGeometry : System.IEquatable<LedgeGeometry>
     }
 
     /// <summary>Where the wall's face was hit.</summary>
-    internal UnityEngine.Vector3 WallPoint { get; }
+    internal Vector3 WallPoint { get; }
 
     /// <summary>The wall's face normal, level with the ground.</summary>
-    internal UnityEngine.Vector3 WallNormal { get; }
+    internal Vector3 WallNormal { get; }
 
     /// <summary>Where a downward ray hit the surface on top of the wall.</summary>
-    internal UnityEngine.Vector3 TopPoint { get; }
+    internal Vector3 TopPoint { get; }
 
     /// <summary>The ledge's corner: the wall point raised to the height of
     /// <see cref="TopPoint"/>.</summary>
-    internal UnityEngine.Vector3 EdgePoint => new UnityEngine.Vector3(WallPoint.x, TopPoint.y, WallPoint.z);
+    internal Vector3 EdgePoint => new Vector3(WallPoint.x, TopPoint.y, WallPoint.z);
 
 
     public override string ToString()

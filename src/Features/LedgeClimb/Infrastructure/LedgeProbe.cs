@@ -76,13 +76,13 @@ internal static class LedgeProbe
 
     /// <summary>How tall the ground is under <paramref name="feet"/>, read by a
     /// straight-down ray. <see cref="MaxGroundDrop"/> is the cap.</summary>
-    internal static float HeightAboveGround(UnityEngine.Vector3 feet)
+    internal static float HeightAboveGround(Vector3 feet)
     {
         // Starts 0.1 above the feet so ground level with them is still hit. Length 6.1 reaches
         // exactly MaxGroundDrop below the feet. A miss returns 6, and ground above the feet reads
         // 0.
-        float result = UnityEngine.Physics.Raycast(feet + (UnityEngine.Vector3.up * LipMargin), UnityEngine.Vector3.down, out var ground, 6.1f, Mask, NoTriggers)
-            ? UnityEngine.Mathf.Max(0f, feet.y - ground.point.y)
+        float result = Physics.Raycast(feet + (Vector3.up * LipMargin), Vector3.down, out var ground, 6.1f, Mask, NoTriggers)
+            ? Mathf.Max(0f, feet.y - ground.point.y)
             : MaxGroundDrop;
         if (RuleLog.IsOn()) { ModLog.Every("LedgeProbe.HeightAboveGround", RuleLog.StatusSeconds, $"LedgeProbe.HeightAboveGround: returns {result:0.00}m - feet={feet:F2}"); }
 
@@ -95,18 +95,18 @@ internal static class LedgeProbe
     /// toward the top point. When it meets something, its hit and flattened normal
     /// replace the knee hit and the wall normal; otherwise the knee hit is kept.
     /// </summary>
-    private static UnityEngine.Vector3 Lip(
-        UnityEngine.Vector3 feet, UnityEngine.Vector3 topPoint, UnityEngine.Vector3 inward,
-        UnityEngine.Vector3 kneeHit, ref UnityEngine.Vector3 normal)
+    private static Vector3 Lip(
+        Vector3 feet, Vector3 topPoint, Vector3 inward,
+        Vector3 kneeHit, ref Vector3 normal)
     {
         // Level with the top minus 0.08 m; a top at 1.20 m is swept at 1.12 m, from above the
         // feet.
-        var sweepFrom = new UnityEngine.Vector3(feet.x, topPoint.y - LipBelowTop, feet.z);
+        var sweepFrom = new Vector3(feet.x, topPoint.y - LipBelowTop, feet.z);
         // How far the top point lies ahead along the ray, plus 0.1. When that is 0 or less no ray
         // is cast and the knee hit stands.
-        float reach = UnityEngine.Vector3.Dot(topPoint - sweepFrom, inward) + LipMargin;
+        float reach = Vector3.Dot(topPoint - sweepFrom, inward) + LipMargin;
         var door = kneeHit;
-        if (reach > 0 && UnityEngine.Physics.Raycast(sweepFrom, inward, out var meets, reach, Mask, NoTriggers))
+        if (reach > 0 && Physics.Raycast(sweepFrom, inward, out var meets, reach, Mask, NoTriggers))
         {
             door = meets.point;
             // A vertical hit normal keeps the wall normal already in hand.
@@ -127,9 +127,9 @@ internal static class LedgeProbe
         // Added to both sphere centres, so the whole capsule is lifted. With 0.05 it spans 0.05 to
         // 1.85 m above the top point.
         float foot = LedgeRules.StandClearance(top.normal.y, StandRadius, SkinAboveTop);
-        bool result = !UnityEngine.Physics.CheckCapsule(
-            top.point + (UnityEngine.Vector3.up * (StandRadius + foot)),
-            top.point + (UnityEngine.Vector3.up * (StandHeight - StandRadius + foot)), StandRadius, Mask, NoTriggers);
+        bool result = !Physics.CheckCapsule(
+            top.point + (Vector3.up * (StandRadius + foot)),
+            top.point + (Vector3.up * (StandHeight - StandRadius + foot)), StandRadius, Mask, NoTriggers);
         if (RuleLog.IsOn()) { ModLog.Every("LedgeProbe.HeadroomFree", RuleLog.StatusSeconds, $"LedgeProbe.HeadroomFree: returns {result} - top {top.point:F2}, clearance {foot:0.00}m"); }
 
         return result;
@@ -143,7 +143,7 @@ internal static class LedgeProbe
     /// check tells whether the top has headroom.
     /// </summary>
     internal static LedgeShape Read(
-        UnityEngine.Vector3 feet, UnityEngine.Vector3 direction, float reachAboveFeet,
+        Vector3 feet, Vector3 direction, float reachAboveFeet,
         in LedgeLimits limits, out LedgeGeometry geometry)
     {
         if (RuleLog.IsOn()) { ModLog.Every("LedgeProbe.Read", RuleLog.StatusSeconds, $"LedgeProbe.Read(feet={feet:F2}, direction={direction:F2}, reach={reachAboveFeet:0.00}m, " + $"limits={limits})"); }
@@ -151,9 +151,9 @@ internal static class LedgeProbe
         // Every early return leaves this default; only a read that finds a top fills it.
         geometry = default;
         // A straight-up or straight-down direction falls back to world forward.
-        var inward = Flat(direction, UnityEngine.Vector3.forward);
+        var inward = Flat(direction, Vector3.forward);
         // Knee height for the wall; the top is looked for from just above the player's reach.
-        if (!UnityEngine.Physics.Raycast(feet + (UnityEngine.Vector3.up * KneeHeight), inward, out var wall, limits.MaxWallDistance + WallMargin, Mask, NoTriggers))
+        if (!Physics.Raycast(feet + (Vector3.up * KneeHeight), inward, out var wall, limits.MaxWallDistance + WallMargin, Mask, NoTriggers))
         {
             var walls0 = new LedgeShape(false, 0f, 0f, 0f, false);
             if (RuleLog.IsOn()) { ModLog.Every("LedgeProbe.Read:result", RuleLog.StatusSeconds, $"LedgeProbe.Read: returns {walls0} - " + "no wall at knee height"); }
@@ -166,11 +166,11 @@ internal static class LedgeProbe
         var normal = Flat(wall.normal, -inward);
         var intoWall = -normal;
         // Measured along the player's heading, not into the wall.
-        float depth = UnityEngine.Vector3.Dot(wall.point - feet, inward);
+        float depth = Vector3.Dot(wall.point - feet, inward);
         float stand = reachAboveFeet + AboveReach;
         // A wall that goes on above standing reach is not something the player can
         // reach the top of.
-        if (UnityEngine.Physics.Raycast(feet + (UnityEngine.Vector3.up * stand), intoWall, depth + WallMargin, Mask, NoTriggers))
+        if (Physics.Raycast(feet + (Vector3.up * stand), intoWall, depth + WallMargin, Mask, NoTriggers))
         {
             // An infinite height marks a wall whose top is out of reach.
             var tallWall = new LedgeShape(true, depth, float.PositiveInfinity, 0f, false);
@@ -192,7 +192,7 @@ internal static class LedgeProbe
         // Can overwrite normal, so it must run before the geometry is built from it.
         var door = Lip(feet, top.point, intoWall, wall.point, ref normal);
         // The lip is never reported nearer than the knee-height wall.
-        float lip = UnityEngine.Mathf.Max(depth, UnityEngine.Vector3.Dot(door - feet, intoWall));
+        float lip = Mathf.Max(depth, Vector3.Dot(door - feet, intoWall));
         bool standable = HeadroomFree(top);
         geometry = new LedgeGeometry(door, normal, top.point);
         var result = new LedgeShape(true, lip, top.point.y - feet.y, top.normal.y, standable);
@@ -222,7 +222,7 @@ internal static class LedgeProbe
     /// <param name="top">The hit chosen as the top.</param>
     /// <param name="depth">How far behind the wall point the chosen top was read.</param>
     private static bool FindTop(
-        UnityEngine.Vector3 wallPoint, UnityEngine.Vector3 inward, float fromY, float length, float minNormalY,
+        Vector3 wallPoint, Vector3 inward, float fromY, float length, float minNormalY,
         out RaycastHit top, out float depth)
     {
         top = default;
@@ -232,7 +232,7 @@ internal static class LedgeProbe
         {
             var from = wallPoint + (inward * d);
             from.y = fromY;
-            if (UnityEngine.Physics.Raycast(from, UnityEngine.Vector3.down, out var down, length, Mask, NoTriggers))
+            if (Physics.Raycast(from, Vector3.down, out var down, length, Mask, NoTriggers))
             {
                 // A steep face still answers: the wall has a top, it is just
                 // unwalkable - keep it, and give the next candidate its chance.
@@ -268,7 +268,7 @@ internal static class LedgeProbe
     /// </summary>
     /// <param name="v">The vector to flatten.</param>
     /// <param name="fallback">The direction returned when <paramref name="v" /> has no horizontal component.</param>
-    private static UnityEngine.Vector3 Flat(UnityEngine.Vector3 v, UnityEngine.Vector3 fallback)
+    private static Vector3 Flat(Vector3 v, Vector3 fallback)
     {
         if (RuleLog.IsOn()) { ModLog.Every("LedgeProbe.Flat", RuleLog.StatusSeconds, $"LedgeProbe.Flat(v={v}, fallback={fallback})"); }
 

@@ -28,8 +28,8 @@ internal sealed class PalmIk
     private readonly float _edgeHeight;
     private readonly Arm _left;
     private readonly Arm _right;
-    private readonly UnityEngine.Vector3 _wallNormal;
-    private readonly UnityEngine.Vector3 _wallPoint;
+    private readonly Vector3 _wallNormal;
+    private readonly Vector3 _wallPoint;
 
 
     private PalmIk(Arm left, Arm right, in LedgeGeometry ledge)
@@ -49,7 +49,7 @@ internal sealed class PalmIk
     /// </summary>
     /// <param name="animator">The player's Visual Animator.</param>
     /// <param name="ledge">The ledge geometry to grip.</param>
-    internal static PalmIk? Create(UnityEngine.Animator animator, in LedgeGeometry ledge)
+    internal static PalmIk? Create(Animator animator, in LedgeGeometry ledge)
     {
         var left = Arm.Find(
             animator, HumanBodyBones.LeftUpperArm, HumanBodyBones.LeftLowerArm, HumanBodyBones.LeftHand);
@@ -83,7 +83,7 @@ internal sealed class PalmIk
         }
 
         // Each arm is solved independently, and the larger miss is reported.
-        float residual = UnityEngine.Mathf.Max(Solve(_left, weight), Solve(_right, weight));
+        float residual = Mathf.Max(Solve(_left, weight), Solve(_right, weight));
         if (RuleLog.IsOn()) { ModLog.Every("PalmIk.Apply", RuleLog.FrameSeconds, $"PalmIk.Apply: weight={weight:0.00}, residual={residual * RuleLog.CentimetresPerMetre:0.0}cm"); }
 
         return residual;
@@ -105,7 +105,7 @@ internal sealed class PalmIk
         var handRotation = arm.Hand.rotation;
         // The wrist's current distance off the wall's plane, so the target sits
         // exactly WristOutFromFace in front of it.
-        float planeOffset = UnityEngine.Vector3.Dot(wrist - _wallPoint, _wallNormal);
+        float planeOffset = Vector3.Dot(wrist - _wallPoint, _wallNormal);
         // Shifts the wrist only along the normal. A wrist 0.20 m off the plane moves by -0.17 m
         // and ends 0.03 m off it. With the flat normal LedgeProbe supplies, the height set next
         // leaves that distance alone.
@@ -113,10 +113,10 @@ internal sealed class PalmIk
         // An edge at 1.50 m puts the wrist at 1.54 m.
         target.y = _edgeHeight + WristAboveTop;
         // Vector3.Lerp clamps its factor, so a weight above 1 acts as 1.
-        var pulled = UnityEngine.Vector3.Lerp(wrist, target, weight);
+        var pulled = Vector3.Lerp(wrist, target, weight);
         var residual = TwoBoneIk.Solve(arm.Upper, arm.Lower, arm.Hand, pulled);
         arm.Hand.rotation = handRotation;
-        if (RuleLog.IsOn()) { ModLog.Every("PalmIk.Solve." + arm.Hand.name, RuleLog.FrameSeconds, $"PalmIk.Solve: {arm.Hand.name} " + $"moved {UnityEngine.Vector3.Distance(wrist, pulled) * RuleLog.CentimetresPerMetre:0.0}cm, " + $"residual={residual * RuleLog.CentimetresPerMetre:0.0}cm"); }
+        if (RuleLog.IsOn()) { ModLog.Every("PalmIk.Solve." + arm.Hand.name, RuleLog.FrameSeconds, $"PalmIk.Solve: {arm.Hand.name} " + $"moved {Vector3.Distance(wrist, pulled) * RuleLog.CentimetresPerMetre:0.0}cm, " + $"residual={residual * RuleLog.CentimetresPerMetre:0.0}cm"); }
 
         return residual;
     }
@@ -127,7 +127,7 @@ internal sealed class PalmIk
     /// </summary>
     private sealed class Arm
     {
-        private Arm(UnityEngine.Transform upper, UnityEngine.Transform lower, UnityEngine.Transform hand)
+        private Arm(Transform upper, Transform lower, Transform hand)
         {
             if (RuleLog.IsOn()) { ModLog.Every("Arm.Arm", RuleLog.StatusSeconds, $"Arm.Arm(upper={upper}, lower={lower}, hand={hand})"); }
 
@@ -137,13 +137,13 @@ internal sealed class PalmIk
         }
 
         /// <summary>Upper arm bone.</summary>
-        internal UnityEngine.Transform Upper { get; }
+        internal Transform Upper { get; }
 
         /// <summary>Lower arm bone.</summary>
-        internal UnityEngine.Transform Lower { get; }
+        internal Transform Lower { get; }
 
         /// <summary>Hand bone - the IK end transform.</summary>
-        internal UnityEngine.Transform Hand { get; }
+        internal Transform Hand { get; }
 
 
         /// <summary>
@@ -154,7 +154,7 @@ internal sealed class PalmIk
         /// <param name="upper">The upper-arm role.</param>
         /// <param name="lower">The lower-arm role.</param>
         /// <param name="hand">The hand role.</param>
-        internal static Arm? Find(UnityEngine.Animator animator, HumanBodyBones upper, HumanBodyBones lower, HumanBodyBones hand)
+        internal static Arm? Find(Animator animator, HumanBodyBones upper, HumanBodyBones lower, HumanBodyBones hand)
         {
             // GetBoneTransform returns null for a role this rig does not map.
             var upperBone = animator.GetBoneTransform(upper);

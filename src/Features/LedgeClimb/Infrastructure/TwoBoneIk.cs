@@ -24,7 +24,7 @@ internal static class TwoBoneIk
     /// <param name="end">Hand bone - the chain's end transform to bring to target.</param>
     /// <param name="target">World position the end is pulled toward.</param>
     /// <returns>The distance left between the end and the target, in metres.</returns>
-    internal static float Solve(UnityEngine.Transform upper, UnityEngine.Transform lower, UnityEngine.Transform end, UnityEngine.Vector3 target)
+    internal static float Solve(Transform upper, Transform lower, Transform end, Vector3 target)
     {
         if (RuleLog.IsOn()) { ModLog.Every("TwoBoneIk.Solve", RuleLog.StatusSeconds, $"TwoBoneIk.Solve(upper={upper}, lower={lower}, end={end}, target={target})"); }
 
@@ -33,13 +33,13 @@ internal static class TwoBoneIk
         var tip = end.position;
 
         // Lengths come from the current pose on every call, so any rig scale is taken as it is.
-        float foreArmLength = UnityEngine.Vector3.Distance(shoulder, elbow);
-        float handLength = UnityEngine.Vector3.Distance(elbow, tip);
+        float foreArmLength = Vector3.Distance(shoulder, elbow);
+        float handLength = Vector3.Distance(elbow, tip);
 
         // Kept within (0, total length). With bones of 0.30 and 0.25, a target 0.70 away is
         // clamped to 0.549; the arm goes almost straight and about 0.15 is left over.
-        float distance = UnityEngine.Mathf.Clamp(
-            UnityEngine.Vector3.Distance(shoulder, target),
+        float distance = Mathf.Clamp(
+            Vector3.Distance(shoulder, target),
             Epsilon,
             foreArmLength + handLength - Epsilon);
 
@@ -48,26 +48,26 @@ internal static class TwoBoneIk
         float pullAngle = Angle(tip - shoulder, target - shoulder);
 
         // Law of cosines; clamping the cosine keeps Acos from returning NaN on rounding past ±1.
-        var targetShoulderAngle = UnityEngine.Mathf.Acos(UnityEngine.Mathf.Clamp(
+        var targetShoulderAngle = Mathf.Acos(Mathf.Clamp(
             (handLength * handLength - foreArmLength * foreArmLength - distance * distance) / (-2f * foreArmLength * distance),
             -1f,
             1f));
-        var targetElbowAngle = UnityEngine.Mathf.Acos(UnityEngine.Mathf.Clamp(
+        var targetElbowAngle = Mathf.Acos(Mathf.Clamp(
             (distance * distance - foreArmLength * foreArmLength - handLength * handLength) / (-2f * foreArmLength * handLength),
             -1f,
             1f));
 
         // The turn axis is the chain's own plane; a straight arm has none, so the
         // upper arm's forward stands in.
-        var turnAxis = UnityEngine.Vector3.Cross(tip - shoulder, elbow - shoulder);
+        var turnAxis = Vector3.Cross(tip - shoulder, elbow - shoulder);
         // A squared length under about 1e-6 counts as no plane.
         if (turnAxis.sqrMagnitude < 1.0000001e-06f)
         {
-            turnAxis = UnityEngine.Vector3.Cross(tip - shoulder, upper.forward);
+            turnAxis = Vector3.Cross(tip - shoulder, upper.forward);
         }
 
         turnAxis.Normalize();
-        var turnDirection = UnityEngine.Vector3.Cross(tip - shoulder, target - shoulder);
+        var turnDirection = Vector3.Cross(tip - shoulder, target - shoulder);
         // When the tip already points at the target there is no axis, and no swing is applied.
         bool hasTurnDirection = turnDirection.sqrMagnitude > 1.0000001e-06f;
 
@@ -76,16 +76,16 @@ internal static class TwoBoneIk
 
         // World axes are brought into local space with the rotations saved before any change.
         // Reading them after the first assignment would turn the wrong axis.
-        var upperRotation = UnityEngine.Quaternion.AngleAxis(
-            (targetShoulderAngle - shoulderAngle) * UnityEngine.Mathf.Rad2Deg,
-            UnityEngine.Quaternion.Inverse(upperRotationBefore) * turnAxis);
-        var lowerRotation = UnityEngine.Quaternion.AngleAxis(
-            (targetElbowAngle - elbowAngle) * UnityEngine.Mathf.Rad2Deg,
-            UnityEngine.Quaternion.Inverse(lowerRotationBefore) * turnAxis);
+        var upperRotation = Quaternion.AngleAxis(
+            (targetShoulderAngle - shoulderAngle) * Mathf.Rad2Deg,
+            Quaternion.Inverse(upperRotationBefore) * turnAxis);
+        var lowerRotation = Quaternion.AngleAxis(
+            (targetElbowAngle - elbowAngle) * Mathf.Rad2Deg,
+            Quaternion.Inverse(lowerRotationBefore) * turnAxis);
         var directionalRotation = hasTurnDirection
-            ? UnityEngine.Quaternion.AngleAxis(pullAngle * UnityEngine.Mathf.Rad2Deg,
-                UnityEngine.Quaternion.Inverse(upperRotationBefore) * turnDirection.normalized)
-            : UnityEngine.Quaternion.identity;
+            ? Quaternion.AngleAxis(pullAngle * Mathf.Rad2Deg,
+                Quaternion.Inverse(upperRotationBefore) * turnDirection.normalized)
+            : Quaternion.identity;
 
         // The bend is applied first, then the swing, in local space. The swing angle was measured
         // on the pose from before the solve.
@@ -93,7 +93,7 @@ internal static class TwoBoneIk
         lower.localRotation = lower.localRotation * lowerRotation;
 
         // Read after both bones are set, so it reflects the hand's new position.
-        float residual = UnityEngine.Vector3.Distance(end.position, target);
+        float residual = Vector3.Distance(end.position, target);
         if (RuleLog.IsOn()) { ModLog.Every("TwoBoneIk.Solve:46", RuleLog.StatusSeconds, $"TwoBoneIk.Solve: returns {residual} (line 46)"); }
 
         return residual;
@@ -104,14 +104,14 @@ internal static class TwoBoneIk
     /// Unsigned angle between two vectors - the arc cosine of the clamped dot
     /// product of their normalized forms, in radians.
     /// </summary>
-    private static float Angle(UnityEngine.Vector3 from, UnityEngine.Vector3 to)
+    private static float Angle(Vector3 from, Vector3 to)
     {
         // Unity normalizes a near-zero vector to zero, which gives a dot of 0 and so a 90° result.
-        var result = UnityEngine.Mathf.Acos(
-            UnityEngine.Mathf.Clamp(UnityEngine.Vector3.Dot(from.normalized, to.normalized), -1f, 1f));
+        var result = Mathf.Acos(
+            Mathf.Clamp(Vector3.Dot(from.normalized, to.normalized), -1f, 1f));
         if (ModLog.IsDue("TwoBoneIk.Angle", RuleLog.DetailSeconds))
         {
-            ModLog.Every("TwoBoneIk.Angle", RuleLog.DetailSeconds, $"TwoBoneIk.Angle: returns {result * UnityEngine.Mathf.Rad2Deg:0.0}deg - from={from:F3}, to={to:F3}");
+            ModLog.Every("TwoBoneIk.Angle", RuleLog.DetailSeconds, $"TwoBoneIk.Angle: returns {result * Mathf.Rad2Deg:0.0}deg - from={from:F3}, to={to:F3}");
         }
 
         return result;
