@@ -120,22 +120,22 @@ namespace GrabAndClimbIt.Testing.TestHooks
             // A cell exactly at the flat ground reaches this line only when minRise is zero or
             // less, and it counts as a hollow.
             int sign = this._height[i, j].Value > this.Flat ? 1 : -1;
-            var grew = new Flood(this, sign, minRise);
-            grew.Run(i, j);
+            var flood = new Flood(this, sign, minRise);
+            flood.Run(i, j);
             // Patches smaller than four cells are dropped, but their cells stay marked as seen and
             // are not searched again.
-            if (grew.Cells >= MinHillCells)
+            if (flood.Cells >= MinHillCells)
             {
                 // The x and z are the mean of the cell positions, and the y is the highest or
                 // lowest point. The rise is negative for a hollow.
-                found.Add((new Vector3(grew.SumX / grew.Cells, grew.Extreme, grew.SumZ / grew.Cells),
-                    grew.Extreme - this.Flat,
-                    grew.Steep,
-                    grew.Cells));
+                found.Add((new Vector3(flood.SumX / flood.Cells, flood.Extreme, flood.SumZ / flood.Cells),
+                    flood.Extreme - this.Flat,
+                    flood.Steep,
+                    flood.Cells));
             }
 
-            ModLog.Verbose($"HillGrid.AddHillAt: ({i}, {j}) sign {sign} -> {grew.Cells} cells, kept " +
-                $"{grew.Cells >= MinHillCells}");
+            ModLog.Verbose($"HillGrid.AddHillAt: ({i}, {j}) sign {sign} -> {flood.Cells} cells, kept " +
+                $"{flood.Cells >= MinHillCells}");
         }
 
         // The four cells that stand one step out in each square direction.
@@ -184,9 +184,7 @@ namespace GrabAndClimbIt.Testing.TestHooks
                 while (this._queue.Count > 0)
                 {
                     (int I, int J) cell = this._queue.Dequeue();
-                    int cellI = cell.I;
-                    int cellJ = cell.J;
-                    this.Take(cellI, cellJ);
+                    this.Take(cell.I, cell.J);
                 }
 
                 ModLog.Verbose($"HillGrid.Flood.Run: from ({i}, {j}) {this.Cells} cells, extreme {this.Extreme:0.0}m, " +
@@ -201,10 +199,8 @@ namespace GrabAndClimbIt.Testing.TestHooks
                 this.SumX += this._grid.X(i);
                 this.SumZ += this._grid.Z(j);
                 this.Extreme = this._sign > 0 ? Math.Max(this.Extreme, height) : Math.Min(this.Extreme, height);
-                foreach ((int Di, int Dj) in Neighbours)
+                foreach ((int di, int dj) in Neighbours)
                 {
-                    int di = Di;
-                    int dj = Dj;
                     this.Visit(i + di, j + dj, height);
                 }
 

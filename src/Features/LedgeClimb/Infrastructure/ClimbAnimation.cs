@@ -52,7 +52,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Infrastructure {
     }
 
     internal void Freeze(float time) {
-      if (_graph.IsValid() is false) {
+      if (!_graph.IsValid()) {
         ModLog.Warn($"ClimbAnimation.Freeze: no graph - t={time:0.00}s not held");
         return;
       }
@@ -64,7 +64,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Infrastructure {
 
     internal void SetSpeed(float speed) {
       // While frozen (speed 0) this is ignored, so a speed change cannot unfreeze the clip.
-      if (_graph.IsValid() is false || _clip.GetSpeed() == 0d) {
+      if (!_graph.IsValid() || _clip.GetSpeed() == 0d) {
         if (RuleLog.IsOn()) ModLog.Verbose($"ClimbAnimation.SetSpeed: returns without a change - graphValid={_graph.IsValid()}, " +
           $"speed={speed:0.00}");
         return;
@@ -74,7 +74,7 @@ namespace GrabAndClimbIt.Features.LedgeClimb.Infrastructure {
     }
 
     internal void Resume() {
-      if (_graph.IsValid() is false) {
+      if (!_graph.IsValid()) {
         ModLog.Warn($"ClimbAnimation.Resume: no graph - graphValid={_graph.IsValid()}");
         return;
       }

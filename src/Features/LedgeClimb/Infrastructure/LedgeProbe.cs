@@ -105,16 +105,16 @@ internal static class LedgeProbe
         // How far the top point lies ahead along the ray, plus 0.1. When that is 0 or less no ray
         // is cast and the knee hit stands.
         float reach = Vector3.Dot(topPoint - sweepFrom, inward) + LipMargin;
-        var door = kneeHit;
-        if (reach > 0 && Physics.Raycast(sweepFrom, inward, out var meets, reach, Mask, NoTriggers))
+        var lipPoint = kneeHit;
+        if (reach > 0 && Physics.Raycast(sweepFrom, inward, out var hit, reach, Mask, NoTriggers))
         {
-            door = meets.point;
+            lipPoint = hit.point;
             // A vertical hit normal keeps the wall normal already in hand.
-            normal = Flat(meets.normal, normal);
+            normal = Flat(hit.normal, normal);
         }
 
-        if (RuleLog.IsOn()) { ModLog.Every("LedgeProbe.Lip", RuleLog.StatusSeconds, $"LedgeProbe.Lip: returns {door:F2} - knee hit {kneeHit:F2}, reach {reach:0.00}m"); }
-        return door;
+        if (RuleLog.IsOn()) { ModLog.Every("LedgeProbe.Lip", RuleLog.StatusSeconds, $"LedgeProbe.Lip: returns {lipPoint:F2} - knee hit {kneeHit:F2}, reach {reach:0.00}m"); }
+        return lipPoint;
     }
 
 
@@ -155,10 +155,10 @@ internal static class LedgeProbe
         // Knee height for the wall; the top is looked for from just above the player's reach.
         if (!Physics.Raycast(feet + (Vector3.up * KneeHeight), inward, out var wall, limits.MaxWallDistance + WallMargin, Mask, NoTriggers))
         {
-            var walls0 = new LedgeShape(false, 0f, 0f, 0f, false);
-            if (RuleLog.IsOn()) { ModLog.Every("LedgeProbe.Read:result", RuleLog.StatusSeconds, $"LedgeProbe.Read: returns {walls0} - " + "no wall at knee height"); }
+            var noWall = new LedgeShape(false, 0f, 0f, 0f, false);
+            if (RuleLog.IsOn()) { ModLog.Every("LedgeProbe.Read:result", RuleLog.StatusSeconds, $"LedgeProbe.Read: returns {noWall} - " + "no wall at knee height"); }
 
-            return walls0;
+            return noWall;
         }
 
         // From here on, rays follow the wall's own face rather than the player's heading. A
@@ -183,20 +183,20 @@ internal static class LedgeProbe
         // the feet is never found.
         if (!FindTop(wall.point, intoWall, feet.y + stand, stand, limits.MinTopNormalY, out var top, out float topDepth))
         {
-            var walls = new LedgeShape(true, depth, 0f, 0f, false);
-            if (RuleLog.IsOn()) { ModLog.Every("LedgeProbe.Read:result", RuleLog.StatusSeconds, $"LedgeProbe.Read: returns {walls} - no top behind the wall"); }
+            var noTop = new LedgeShape(true, depth, 0f, 0f, false);
+            if (RuleLog.IsOn()) { ModLog.Every("LedgeProbe.Read:result", RuleLog.StatusSeconds, $"LedgeProbe.Read: returns {noTop} - no top behind the wall"); }
 
-            return walls;
+            return noTop;
         }
 
         // Can overwrite normal, so it must run before the geometry is built from it.
-        var door = Lip(feet, top.point, intoWall, wall.point, ref normal);
+        var lipPoint = Lip(feet, top.point, intoWall, wall.point, ref normal);
         // The lip is never reported nearer than the knee-height wall.
-        float lip = Mathf.Max(depth, Vector3.Dot(door - feet, intoWall));
+        float lip = Mathf.Max(depth, Vector3.Dot(lipPoint - feet, intoWall));
         bool standable = HeadroomFree(top);
-        geometry = new LedgeGeometry(door, normal, top.point);
+        geometry = new LedgeGeometry(lipPoint, normal, top.point);
         var result = new LedgeShape(true, lip, top.point.y - feet.y, top.normal.y, standable);
-        if (RuleLog.IsOn()) { ModLog.Every("LedgeProbe.Read:found", RuleLog.StatusSeconds, $"LedgeProbe.Read: returns {result} - top at depth {topDepth:0.00}m, lip {door:F2}, knee " + $"wall {depth:0.00}m, headroom {standable}"); }
+        if (RuleLog.IsOn()) { ModLog.Every("LedgeProbe.Read:found", RuleLog.StatusSeconds, $"LedgeProbe.Read: returns {result} - top at depth {topDepth:0.00}m, lip {lipPoint:F2}, knee " + $"wall {depth:0.00}m, headroom {standable}"); }
 
         return result;
     }

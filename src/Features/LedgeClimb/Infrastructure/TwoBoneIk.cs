@@ -33,15 +33,15 @@ internal static class TwoBoneIk
         var tip = end.position;
 
         // Lengths come from the current pose on every call, so any rig scale is taken as it is.
-        float foreArmLength = Vector3.Distance(shoulder, elbow);
-        float handLength = Vector3.Distance(elbow, tip);
+        float upperLength = Vector3.Distance(shoulder, elbow);
+        float lowerLength = Vector3.Distance(elbow, tip);
 
         // Kept within (0, total length). With bones of 0.30 and 0.25, a target 0.70 away is
         // clamped to 0.549; the arm goes almost straight and about 0.15 is left over.
         float distance = Mathf.Clamp(
             Vector3.Distance(shoulder, target),
             Epsilon,
-            foreArmLength + handLength - Epsilon);
+            upperLength + lowerLength - Epsilon);
 
         float shoulderAngle = Angle(tip - shoulder, elbow - shoulder);
         float elbowAngle = Angle(shoulder - elbow, tip - elbow);
@@ -49,11 +49,11 @@ internal static class TwoBoneIk
 
         // Law of cosines; clamping the cosine keeps Acos from returning NaN on rounding past ±1.
         var targetShoulderAngle = Mathf.Acos(Mathf.Clamp(
-            (handLength * handLength - foreArmLength * foreArmLength - distance * distance) / (-2f * foreArmLength * distance),
+            (lowerLength * lowerLength - upperLength * upperLength - distance * distance) / (-2f * upperLength * distance),
             -1f,
             1f));
         var targetElbowAngle = Mathf.Acos(Mathf.Clamp(
-            (distance * distance - foreArmLength * foreArmLength - handLength * handLength) / (-2f * foreArmLength * handLength),
+            (distance * distance - upperLength * upperLength - lowerLength * lowerLength) / (-2f * upperLength * lowerLength),
             -1f,
             1f));
 
