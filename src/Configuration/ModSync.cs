@@ -1,5 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using BepInEx.Configuration;
+using GrabAndClimbIt.Core;
 using KydlCore.Common;
 using KydlCore.ServerSync;
 
@@ -36,6 +37,6 @@ namespace GrabAndClimbIt.Configuration
     }
 
     /// <summary>The mod's sync item (from Kydl.Core).</summary>
-    internal static readonly ConfigSync Sync = KyNetwork.Register("com.velvemex.GrabAndClimbIt", "GrabAndClimbIt", "1.0.0", KyNetworkLevel.Required);
+    internal static readonly ConfigSync Sync = KyNetwork.Register(PluginInfo.GUID, PluginInfo.NAME, PluginInfo.VERSION, KyNetworkLevel.Required);
   }
 }

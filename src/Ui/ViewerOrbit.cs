@@ -79,7 +79,7 @@ namespace GrabAndClimbIt.Ui
             float y = PanY + (0f - ry * dx + uy * dy) * scale;
             float z = PanZ + (0f - rz * dx + uz * dy) * scale;
             bool clamped = ViewerMath.ClampLength(ref x, ref y, ref z, _settings.PanLimit);
-            bool moved = Math.Abs(x - PanX) > 1E-06f || Math.Abs(y - PanY) > 1E-06f || Math.Abs(z - PanZ) > 1E-06f;
+            bool moved = Math.Abs(x - PanX) > Tiny || Math.Abs(y - PanY) > Tiny || Math.Abs(z - PanZ) > Tiny;
             if (moved)
             {
                 PanX = x;
@@ -130,7 +130,7 @@ namespace GrabAndClimbIt.Ui
             }
             // Only the sign of deltaY is used. A positive delta zooms one step by -1, and any
             // magnitude counts as a single step.
-            return StepZoom((deltaY > 0f) ? (-1f) : 1f);
+            return StepZoom(deltaY > 0f ? -1f : 1f);
         }
 
         private static string F(float v)

@@ -53,33 +53,33 @@ namespace GrabAndClimbIt.Ui
         internal const float AmbientDefault = 0.22f;
         private const float RoundingNoise = 1e-06f;
 
-        internal float RotateSpeed = 0.4f;
+        internal float RotateSpeed = RotateSpeedDefault;
 
-        internal float ZoomStep = 1.2f;
+        internal float ZoomStep = ZoomStepDefault;
 
-        internal float ZoomMax = 8f;
+        internal float ZoomMax = ZoomMaxDefault;
 
-        internal float ZoomMin = 0.5f;
+        internal float ZoomMin = ZoomMinDefault;
 
-        internal float PitchLimit = 80f;
+        internal float PitchLimit = PitchLimitDefault;
 
-        internal float FrameHeight = 420f;
+        internal float FrameHeight = FrameHeightDefault;
 
-        internal float Margin = 0.08f;
+        internal float Margin = MarginDefault;
 
-        internal float StartYaw = 20f;
+        internal float StartYaw = StartYawDefault;
 
-        internal float StartPitch = 12f;
+        internal float StartPitch = StartPitchDefault;
 
-        internal float PanSpeed = 1f;
+        internal float PanSpeed = PanSpeedDefault;
 
-        internal float PanLimit = 0.8f;
+        internal float PanLimit = PanLimitDefault;
 
-        internal float KeyLight = 0.7f;
+        internal float KeyLight = KeyLightDefault;
 
-        internal float FillLight = 0.25f;
+        internal float FillLight = FillLightDefault;
 
-        internal float Ambient = 0.22f;
+        internal float Ambient = AmbientDefault;
 
         /// <summary>
         /// Puts every value into its range and returns how many were changed. NaN or infinity

@@ -81,7 +81,7 @@ internal static class LedgeProbe
         // Starts 0.1 above the feet so ground level with them is still hit. Length 6.1 reaches
         // exactly MaxGroundDrop below the feet. A miss returns 6, and ground above the feet reads
         // 0.
-        float result = Physics.Raycast(feet + (Vector3.up * LipMargin), Vector3.down, out var ground, 6.1f, Mask, NoTriggers)
+        float result = Physics.Raycast(feet + (Vector3.up * LipMargin), Vector3.down, out var ground, MaxGroundDrop + LipMargin, Mask, NoTriggers)
             ? Mathf.Max(0f, feet.y - ground.point.y)
             : MaxGroundDrop;
         if (RuleLog.IsOn()) { ModLog.Every("LedgeProbe.HeightAboveGround", RuleLog.StatusSeconds, $"LedgeProbe.HeightAboveGround: returns {result:0.00}m - feet={feet:F2}"); }

@@ -1,4 +1,5 @@
 using BepInEx.Configuration;
+using GrabAndClimbIt.Core;
 using KydlCore.Common;
 using KydlCore.Features.Hub.Contracts;
 
@@ -12,9 +13,9 @@ namespace GrabAndClimbIt.Presentation.Hub.Registration {
     /// Returns whether the settings tab was added. The title is set either way.
     /// </summary>
     internal static bool RegisterModPage(ConfigFile config) {
-      KyHub.SetModTitle("com.velvemex.GrabAndClimbIt", "GrabAndClimbIt", null);
+      KyHub.SetModTitle(PluginInfo.GUID, "GrabAndClimbIt", null);
       // The lambda defers building the config entries until the hub calls it.
-      KyTab settings = KyHub.AddTab("com.velvemex.GrabAndClimbIt", SettingsId, Loc.T("grabandclimbit_tab_settings"),
+      KyTab settings = KyHub.AddTab(PluginInfo.GUID, SettingsId, Loc.T("grabandclimbit_tab_settings"),
         () => KyHub.ConfigEntries(config), SettingsOrder);
       ModLog.Verbose($"HubTabs: title + settings tab {(settings != null ? "registered" : "FAILED")}");
       return settings != null;
@@ -28,10 +29,10 @@ namespace GrabAndClimbIt.Presentation.Hub.Registration {
     }
 
     private static bool RemoveTab(string id) {
-      bool removed = KyHub.RemoveTab("com.velvemex.GrabAndClimbIt", id);
+      bool removed = KyHub.RemoveTab(PluginInfo.GUID, id);
       // Success means the tab is absent afterwards. An id that was never registered therefore
       // still returns true.
-      bool gone = !KyHub.HasTab("com.velvemex.GrabAndClimbIt", id);
+      bool gone = !KyHub.HasTab(PluginInfo.GUID, id);
       ModLog.Verbose($"HubTabs: tab '{id}' {(removed ? "removed" : "was not registered")}{(gone ? "" : " - STILL THERE")}");
       return gone;
     }
