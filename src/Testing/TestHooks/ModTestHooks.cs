@@ -1,6 +1,7 @@
 namespace GrabAndClimbIt.Testing.TestHooks
 {
     using GrabAndClimbIt.Bootstrap;
+    using GrabAndClimbIt.Core;
     using GrabAndClimbIt.Features.LedgeClimb.Infrastructure;
     using GrabAndClimbIt.Presentation.Hub.Registration;
     using HarmonyLib;
@@ -232,7 +233,7 @@ namespace GrabAndClimbIt.Testing.TestHooks
 
         // Whether the mod's own tab is in the hub, the same check the menu itself relies on.
         [TestHook("GrabAndClimbIt.settingsTab")]
-        private static bool SettingsTab() => KyHub.HasTab(GrabAndClimbIt.Core.PluginInfo.GUID, HubTabs.SettingsId);
+        private static bool SettingsTab() => KyHub.HasTab(PluginInfo.GUID, HubTabs.SettingsId);
 
         // The protected, but otherwise unreachable move input, for driving the ledge probe.
         private static readonly AccessTools.FieldRef<Character, Vector3> MoveDir =
